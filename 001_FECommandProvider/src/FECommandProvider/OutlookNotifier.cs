@@ -1,0 +1,232 @@
+using System;
+using Microsoft.WindowsMobile.PocketOutlook;
+using System.ComponentModel;
+using System.Runtime.CompilerServices;
+using System.Threading;
+using System.Windows.Forms;
+using BelteNo;
+using PoomExtensions;
+
+namespace FECommandProvider
+{
+    /// <summary>
+    /// Republishes changes as FolderChanged. Sources are the shared session's item lists and the
+    /// remote-notification monitor. Dispose releases the shared session reference taken in the
+    /// constructor.
+    /// </summary>
+    public class OutlookNotifier : IDisposable
+    {
+        [Flags]
+        public enum TaskFilter : int
+        {
+            None = 0,
+            DueToday = 1,
+            Overdued = 2
+        }
+        private OutlookSession _session = null;
+        /// <summary>
+        /// One subscriber count per OutlookFolder value. The enum values used as indices must be 0
+        /// to 2.
+        /// </summary>
+        private int[] NotifCount = new int[3];
+        private object SyncRoot = new object();
+        private PoomFolderMonitor _folderMonitor;
+        private ListChangedEventHandler TaskHandler ;
+        private ListChangedEventHandler AppointmetHandler;
+        private ListChangedEventHandler ContactHandler;
+        private System.Threading.Timer tmr;
+        private OutlookFolderChangedEventHandler l;
+        public event OutlookFolderChangedEventHandler FolderChanged
+        {
+            // The synchronized accessors lock the instance, so concurrent subscribe and
+            // unsubscribe calls run one at a time.
+            [MethodImpl(MethodImplOptions.Synchronized)]
+            add
+            {
+                l += value;
+            }
+            [MethodImpl(MethodImplOptions.Synchronized)]
+            remove
+            {
+                l -= value;
+            }
+        }
+
+        public OutlookNotifier()
+        {
+            _session = SharedOutlookSession.Reference();
+            _folderMonitor = new PoomFolderMonitor(_session);
+            TaskHandler = new ListChangedEventHandler(TaskItems_ListChanged);
+            AppointmetHandler = new ListChangedEventHandler(AppointmentsItems_ListChanged);
+            ContactHandler = new ListChangedEventHandler(ContactItems_ListChanged);
+            // The due time and period are both -1, so this timer does not fire until it is
+            // changed.
+            tmr = new System.Threading.Timer(new TimerCallback(UpdateAppointments), null, -1, -1);
+
+        }
+        public OutlookSession Session
+        {
+            get { return _session; }
+        }
+
+        //Maintain a reference count because there can be more than one 
+        //component that is interested in event notifications
+        public void AddNotification(OutlookFolder t)
+        {
+            
+
+            // Only the first request for a folder attaches the handlers. Later calls just count.
+            lock (SyncRoot)
+            {
+                NotifCount[(int)t]++;
+                if (NotifCount[(int)t] == 1)
+                {
+                    switch (t)
+                    {
+                        case OutlookFolder.Appointments:
+                            // The same handler is attached to the local list event and to the
+                            // monitor, so it receives both local and remote changes.
+                            _session.Appointments.Items.ListChanged += AppointmetHandler;
+                            _folderMonitor.AppointmentListChanged += AppointmetHandler;
+                            break;
+                        case OutlookFolder.Tasks:
+                            _session.Tasks.Items.ListChanged += TaskHandler;
+                            _folderMonitor.TaskListChanged += TaskHandler;
+                            break;
+                        case OutlookFolder.Contacts:
+                            _session.Contacts.Items.ListChanged += ContactHandler;
+                            _folderMonitor.ContactListChanged += ContactHandler;
+                            break;
+                    }
+                }
+            }
+        }
+
+        //Unhand the event if no longer needed
+        public void RemoveNotification(OutlookFolder t)
+        {
+            lock (SyncRoot)
+            {
+                NotifCount[(int)t]--;
+                // Handlers are detached only when the count gets back to exactly zero, so every
+                // Add must be matched by one Remove.
+                if (NotifCount[(int)t] == 0)
+                {
+                    switch (t)
+                    {
+                        case OutlookFolder.Appointments:
+                            _session.Appointments.Items.ListChanged -= AppointmetHandler;
+                            _folderMonitor.AppointmentListChanged -= AppointmetHandler;
+                            break;
+                        case OutlookFolder.Tasks:
+                            _session.Tasks.Items.ListChanged -= TaskHandler;
+                            _folderMonitor.TaskListChanged -= TaskHandler;
+                            break;
+                        case OutlookFolder.Contacts:
+                            _session.Contacts.Items.ListChanged -= ContactHandler;
+                            _folderMonitor.ContactListChanged -= ContactHandler;
+                            break;
+                    }
+                }
+            }
+        }
+
+        private void TaskItems_ListChanged(object sender, ListChangedEventArgs e)
+        {
+            if (l != null)
+            {
+                OutlookFolderChangedEventArgs oa = new OutlookFolderChangedEventArgs(OutlookFolder.Tasks, e);
+                l(this, oa);
+            }
+
+        }
+        private void AppointmentsItems_ListChanged(object sender, ListChangedEventArgs e)
+        {
+            if (l != null)
+            {
+                OutlookFolderChangedEventArgs oa = new OutlookFolderChangedEventArgs(OutlookFolder.Appointments, e);
+                l(this, oa);
+            }
+            
+        }
+        private void ContactItems_ListChanged(object sender, ListChangedEventArgs e)
+        {
+            if (l != null)
+            {
+                OutlookFolderChangedEventArgs oa = new OutlookFolderChangedEventArgs(OutlookFolder.Contacts, e);
+                l(this, oa);
+            }
+        }
+        private void UpdateAppointments(object o)
+        {
+            if (l != null)
+            {
+                // Null list args mark a timed refresh rather than a change to a specific item.
+                OutlookFolderChangedEventArgs oa = new OutlookFolderChangedEventArgs(OutlookFolder.Appointments, null);
+                l(this, oa);
+            }
+        }
+        //Return a string with the incomplete tasks matching the filter
+        //Items are formatted as Subject|StartDateTime|DueDate
+        //Each item is preceded by a pipe character
+        public string GetTasks(TaskFilter f, string format, bool SortByStart)
+        {
+            
+            string s = "";
+            lock (_session)
+            {
+                if (format == null)
+                    format = "MM/dd/yyyy";
+                // The operators are appended in order "<" then "=". Overdued gives "<", DueToday
+                // gives "=", and both together give "<=". For example: [DueDate] <= "today" AND
+                // [Complete] = FALSE.
+                string q = "[DueDate] ";
+                if ((f & TaskFilter.Overdued) != TaskFilter.None)
+                    q += "<";
+                if ((f & TaskFilter.DueToday) != TaskFilter.None)
+                    q += "=";
+
+                // The date is quoted in the current culture's short date format.
+                q += " \"" + DateTime.Now.ToShortDateString() + "\" AND [Complete] = FALSE";
+                TaskCollection items = _session.Tasks.Items.Restrict(q);
+                // With no matches the result is a single pipe. Otherwise each task adds
+                // "|Subject|Start|Due", so two tasks produce six fields.
+                if (items.Count == 0)
+                {
+                    return "|";
+                }
+
+                if (SortByStart)
+                {
+                    // Passing false sorts in ascending order.
+                    items.Sort("StartDate", false);
+                }
+                else
+                {
+                    items.Sort("DueDate", false);
+                }
+                
+
+                foreach (Task t in items)
+                {
+
+                        s += "|" + t.Subject + "|" + t.StartDate.ToString(format) + "|" + t.DueDate.ToString(format);
+
+                    
+                }
+                items.Dispose();
+            }
+            return s;
+
+        }
+
+        public void Dispose()
+        {
+            if (_session != null)
+                SharedOutlookSession.Release();
+            if (_folderMonitor != null)
+                _folderMonitor.Dispose();
+        }
+    
+    }
+}

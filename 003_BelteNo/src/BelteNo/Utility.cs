@@ -1,0 +1,15 @@
+using System.Xml.Serialization;
+using Microsoft.Win32;
+using System.Windows.Forms;
+using System.Resources;
+using MS.Win32.WLanNative;
+using System.Drawing.Imaging;
+
+namespace BelteNo
+{
+    /// <summary>
+    /// Receives two flags: whether the owning process changed, and whether the new window is in
+    /// this process.
+    /// </summary>
+    public delegate void WindowChangedHandler(bool processChanged, bool inMyProcess);
+}
