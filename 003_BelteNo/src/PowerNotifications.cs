@@ -1,6 +1,6 @@
 using System.Threading;
 using BelteNo;
-using FEWidgets.Win32API;
+using BelteNo.Win32API;
 
 /// <summary>
 /// Creates a read message queue and registers it for system power-state changes. A background

@@ -219,8 +219,8 @@ namespace FEWidgetsToday
                                 throw new IOException("Invalid entry name " + entry.FileName);
                             }
                         }
-                        // Passing true overwrites files left in the temp folder.
-                        z.ExtractAll(TempPath, true);
+                        // OverwriteSilently overwrites files left in the temp folder.
+                        z.ExtractAll(TempPath, ExtractExistingFileAction.OverwriteSilently);
                         // A package holding widget_def.xml is installed as a widget even if it
                         // also holds provider_def.xml.
                         if (File.Exists(TempPath + "\\widget_def.xml"))

@@ -115,6 +115,25 @@ namespace FECommandProvider
     }
 
     /// <summary>
+    /// Pixel formats of the imaging library
+    /// </summary>
+    public enum PixelFormatID
+    {
+        PixelFormatIndexed = 0x00010000,
+        PixelFormatGDI = 0x00020000,
+        PixelFormatAlpha = 0x00040000,
+        PixelFormatPAlpha = 0x00080000,
+        PixelFormatExtended = 0x00100000,
+        PixelFormatCanonical = 0x00200000,
+        PixelFormatUndefined = 0,
+        PixelFormatDontCare = 0,
+        PixelFormat16bppRGB565 = 0x00000005 | (16 << 8) | PixelFormatGDI,
+        PixelFormat24bppRGB = 0x00000008 | (24 << 8) | PixelFormatGDI,
+        PixelFormat32bppRGB = 0x00000009 | (32 << 8) | PixelFormatGDI,
+        PixelFormat32bppARGB = 0x0000000A | (32 << 8) | PixelFormatAlpha | PixelFormatGDI | PixelFormatCanonical,
+    }
+
+    /// <summary>
     /// Interpolation quality hints
     /// </summary>
     public enum InterpolationHint

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Win32API = BelteNo.Win32API;
 using Microsoft.WindowsMobile.Status;
 using Microsoft.WindowsMobile.PocketOutlook;
 using BelteNo;

@@ -1,7 +1,7 @@
 using System;
 using System.Drawing;
 using BelteNo;
-using FEWidgets.Win32API;
+using BelteNo.Win32API;
 
 namespace FECommandProvider
 {

@@ -220,6 +220,37 @@ namespace FECommandProvider
 
         }
 
+        //Return a string with the next appointments from now on, at most count of them
+        //Items are formatted as Subject|Start|End|Location
+        //Each item is preceded by a pipe character
+        public string GetNextAppointments(int count, string format)
+        {
+            string s = "";
+            lock (_session)
+            {
+                if (format == null)
+                    format = "MM/dd/yyyy HH:mm";
+                // As in GetTasks, the date is quoted in the current culture's format.
+                string q = "[Start] >= \"" + DateTime.Now.ToString("g") + "\"";
+                AppointmentCollection items = _session.Appointments.Items.Restrict(q);
+                if (items.Count == 0)
+                {
+                    return "|";
+                }
+                items.Sort("Start", false);
+
+                int n = 0;
+                foreach (Appointment a in items)
+                {
+                    if (n++ == count)
+                        break;
+                    s += "|" + a.Subject + "|" + a.Start.ToString(format) + "|" + a.End.ToString(format) + "|" + a.Location;
+                }
+                items.Dispose();
+            }
+            return s;
+        }
+
         public void Dispose()
         {
             if (_session != null)

@@ -1,7 +1,7 @@
 using System;
 using System.Text;
 using System.IO;
-using FEWidgets.Win32API;
+using BelteNo.Win32API;
 using Microsoft.WindowsCE.Forms;
 using Microsoft.Win32;
 

@@ -1,5 +1,5 @@
 using BelteNo;
-using FEWidgets.Win32API;
+using BelteNo.Win32API;
 
 namespace FECommandProvider
 {

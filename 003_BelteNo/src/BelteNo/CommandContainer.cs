@@ -14,12 +14,6 @@ using Microsoft.Win32;
 namespace BelteNo
 {
     /// <summary>
-    /// The kinds of calls that are saved in PendingActions while the control is not active, and
-    /// replayed later by Activated.
-    /// </summary>
-    public enum DeactivatedActionType : int { HandleCommand, RaiseEvent, DropWidget, SetVariable, CloseWidget };
-
-    /// <summary>
     /// Maps command names to plug-in providers and sends widget actions to the Flash surface. While
     /// the host control is inactive it queues them and asks the control to activate.
     /// </summary>

@@ -15,5 +15,7 @@ namespace BelteNo
         Activating = 7,
         Activating2 = 8,
         SuspendPending2 = 9,
+        Undefined = 10,
+        Starting = 11,
     }
 }

@@ -1,6 +1,6 @@
 using System;
 using Microsoft.Win32;
-using FEWidgets.Win32API;
+using BelteNo.Win32API;
 
 namespace BelteNo
 {

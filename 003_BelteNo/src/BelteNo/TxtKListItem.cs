@@ -1,4 +1,3 @@
-using KListControl;
 using System.Drawing;
 using System.Windows.Forms;
 using System;
@@ -9,7 +8,7 @@ namespace BelteNo
     /// An editable row whose value is shown right-aligned. All items share one static TextBox, and
     /// only the item in SelectedControl is being edited at a time.
     /// </summary>
-    public class TxtKListItem : IKListItem, IDisposable
+    public class TxtKListItem : KListControl.IKListItem, IDisposable
     {
         /// <summary>
         /// Static, so every constructor replaces it for all items. The last TextBox passed in is
@@ -43,7 +42,7 @@ namespace BelteNo
 
 
         private StringFormat m_stringFormat = new StringFormat();
-        private KListControl.KListControl m_parent;
+        private KListControl m_parent;
         private Rectangle m_bounds;
         private int m_x = -1;
         private int m_y = -1;
@@ -59,7 +58,7 @@ namespace BelteNo
             SelectedControl = null;
         }
 
-        public TxtKListItem(KListControl.KListControl parent, string text, object value,TextBox t)
+        public TxtKListItem(KListControl parent, string text, object value,TextBox t)
         {
             _TxtBox = t;
             m_parent = parent;
@@ -144,7 +143,7 @@ namespace BelteNo
             set { m_value = value; }
         }
 
-        public KListControl.KListControl Parent
+        public KListControl Parent
         {
             get { return m_parent; }
             set { m_parent = value; }

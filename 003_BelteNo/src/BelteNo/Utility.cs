@@ -2,7 +2,6 @@ using System.Xml.Serialization;
 using Microsoft.Win32;
 using System.Windows.Forms;
 using System.Resources;
-using MS.Win32.WLanNative;
 using System.Drawing.Imaging;
 
 namespace BelteNo

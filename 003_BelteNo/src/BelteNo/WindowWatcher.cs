@@ -2,7 +2,7 @@ using System;
 using System.Threading;
 using System.Drawing;
 using System.Windows.Forms;
-using FEWidgets.Win32API;
+using BelteNo.Win32API;
 
 namespace BelteNo
 {

@@ -1,6 +1,6 @@
 using System;
 using System.Text;
-using FEWidgets.Win32API;
+using BelteNo.Win32API;
 
 namespace Platform
 {

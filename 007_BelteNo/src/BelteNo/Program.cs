@@ -3,14 +3,13 @@ using System.Windows.Forms;
 using Ionic.Zip;
 using System.IO;
 using System.Reflection;
-using FEWidgetsNSP;
 using BelteNo.Plugins.Interfaces;
 using BelteNo.Plugins;
 using BelteNo.Config;
-using FEWidgets.Widgets;
 using Microsoft.WindowsCE.Forms;
+using Message = Microsoft.WindowsCE.Forms.Message;
 using Microsoft.Win32;
-using FEWidgets.Win32API;
+using BelteNo.Win32API;
 using WInstaller;
 namespace BelteNo
 {
@@ -96,7 +95,7 @@ namespace BelteNo
                         {
                             z = ZipFile.Read(AppPath + zipToUnpack);
                             // Extracts into the application folder and overwrites existing files.
-                            z.ExtractAll(AppPath, true);
+                            z.ExtractAll(AppPath, ExtractExistingFileAction.OverwriteSilently);
                             z.Dispose();
                         }
                         catch

@@ -5,17 +5,14 @@ using System.IO;
 using System.Reflection;
 using System.Threading;
 using System.Drawing;
-using FEWidgetsNSP;
 using Microsoft.Win32;
 using Microsoft.WindowsCE.Forms;
-using LogControl;
 using Ionic.Zip;
-using FEWidgets.Win32API;
+using BelteNo.Win32API;
 using WInstaller;
 using BelteNo.Plugins.Interfaces;
 using BelteNo.Plugins;
 using BelteNo.Config;
-using FEWidgets.Widgets;
 
 namespace BelteNo
 {
@@ -185,7 +182,7 @@ namespace BelteNo
                     try
                     {
                         z = ZipFile.Read(fname);
-                        z.ExtractAll(ContentsPath, true);
+                        z.ExtractAll(ContentsPath, ExtractExistingFileAction.OverwriteSilently);
                         // widget_def.xml is checked first, so an archive holding both definition
                         // files installs as a widget.
                         if (File.Exists(ContentsPath + "\\widget_def.xml"))
