@@ -14,10 +14,11 @@
 //     <Appointment Oid="20" Subject="Dentist" Start="2026-12-14T10:00:00" End="2026-12-14T11:00:00"
 //                  Location="Main St" />
 //   </PocketOutlook>
-// The file is read again whenever its time stamp or length changes. From the first
-// ApplicationClass.Logon on it is polled; on a change the old and new items of each folder are
-// compared and each logged-on window whose folder was registered (SetProps with
-// PIMPR_FOLDERNOTIFICATIONS) is sent the remote-change message: WM_APP+0x105 created, +0x106
+// The file is read again whenever its time stamp or length changes. While a window is logged on
+// (ApplicationClass.Logon) the file is polled twice a second; on a change the items as the window
+// last saw them (at logon, then at each change) are compared with the new ones, and for each item
+// created, deleted or changed in a folder that the window registered (SetProps with
+// PIMPR_FOLDERNOTIFICATIONS) it is sent the remote-change message: WM_APP+0x105 created, +0x106
 // deleted, +0x107 changed; WParam the item's oid, LParam the folder (9 calendar, 10 contacts,
 // 13 tasks).
 //
@@ -485,6 +486,7 @@ namespace Microsoft.WindowsMobile.PocketOutlook
 
 namespace PocketOutlook
 {
+    using System.Runtime.CompilerServices;
     using System.Threading;
     using Microsoft.WindowsCE.Forms;
     using Microsoft.WindowsMobile.PocketOutlook;
@@ -553,22 +555,27 @@ namespace PocketOutlook
 
         static List<ApplicationClass> sessions = new List<ApplicationClass>();
         static Thread watcher;
-        static string seenStamp;
-        static Dictionary<string, PimItem> seen;
 
         int hwnd;
         Dictionary<int, uint> notifications = new Dictionary<int, uint>();
+        string seenStamp;
+        Dictionary<string, PimItem> seen;
 
         public void Logon(int hwnd)
         {
             this.hwnd = hwnd;
+            lock (this)
+            {
+                seen = null;
+                seenStamp = null;
+                Compare();
+            }
             lock (sessions)
             {
                 if (!sessions.Contains(this))
                     sessions.Add(this);
                 if (watcher == null)
                 {
-                    Compare();
                     watcher = new Thread(Watch);
                     watcher.IsBackground = true;
                     watcher.Start();
@@ -615,16 +622,24 @@ namespace PocketOutlook
             while (true)
             {
                 Thread.Sleep(Interval);
-                foreach (int[] change in Compare())
-                    Notify(change[0], change[1], change[2]);
+                ApplicationClass[] all;
+                lock (sessions)
+                {
+                    all = sessions.ToArray();
+                }
+                foreach (ApplicationClass a in all)
+                    foreach (int[] change in a.Compare())
+                        a.Notify(change[0], change[1], change[2]);
             }
         }
 
         /// <summary>
-        /// The changes since the last look, each {message, oid, folder}: deletions first, then
-        /// changes and creations in the file's order. The first look only takes the store in.
+        /// The changes since this session's last look, each {message, oid, folder}: deletions
+        /// first, then changes and creations in the file's order. The first look (at logon) only
+        /// takes the store in.
         /// </summary>
-        static List<int[]> Compare()
+        [MethodImpl(MethodImplOptions.Synchronized)]
+        List<int[]> Compare()
         {
             List<int[]> changes = new List<int[]>();
             string stamp;
@@ -662,26 +677,18 @@ namespace PocketOutlook
             return changes;
         }
 
-        static void Notify(int msg, int oid, int folder)
+        void Notify(int msg, int oid, int folder)
         {
-            ApplicationClass[] all;
-            lock (sessions)
+            if (!Registered(folder))
+                return;
+            Message m = Message.Create(new IntPtr(hwnd), msg, new IntPtr(oid), new IntPtr(folder));
+            try
             {
-                all = sessions.ToArray();
+                MessageWindow.SendMessage(ref m);
             }
-            foreach (ApplicationClass a in all)
+            catch (Exception e)
             {
-                if (!a.Registered(folder))
-                    continue;
-                Message m = Message.Create(new IntPtr(a.hwnd), msg, new IntPtr(oid), new IntPtr(folder));
-                try
-                {
-                    MessageWindow.SendMessage(ref m);
-                }
-                catch (Exception e)
-                {
-                    Console.Error.WriteLine("Pocket Outlook notification: " + e.Message);
-                }
+                Console.Error.WriteLine("Pocket Outlook notification: " + e.Message);
             }
         }
     }
