@@ -23,7 +23,7 @@ namespace BelteNo {
 
         private void WidgetSelector_Load(object sender, EventArgs e) {
             // Expand the list to fit the form
-            WList.Height = Height;
+            WList.Height = ClientSize.Height;
             WList.Width = Width;
 
             WList.Layout = KListControl.KListLayout.Vertical;
@@ -33,8 +33,8 @@ namespace BelteNo {
 
             Assembly A = Assembly.GetExecutingAssembly();
             // Both images are shared by every row rather than loaded once per contact.
-            back = new System.Drawing.Bitmap(ConfigProvider.AppPath + "\\images\\app\\ContactsBack.jpg");
-            backSel = new System.Drawing.Bitmap(ConfigProvider.AppPath + "\\images\\app\\ContactsBackSel.jpg");
+            back = new System.Drawing.Bitmap(System.IO.File.OpenRead(ConfigProvider.AppPath + "\\images\\app\\ContactsBack.jpg"));
+            backSel = new System.Drawing.Bitmap(System.IO.File.OpenRead(ConfigProvider.AppPath + "\\images\\app\\ContactsBackSel.jpg"));
             foreach (Contact C in pocketSession.Contacts.Items) {
                     WList.AddItem(C.ToString(), C.ItemId.ToString(), back, backSel);
             }

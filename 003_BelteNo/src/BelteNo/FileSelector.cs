@@ -59,12 +59,12 @@ namespace BelteNo
             if (StartPath == null)
                 StartPath = ConfigProvider.AppPath;
 
-            back = new Bitmap(ConfigProvider.AppPath + "\\images\\app\\FileBack.jpg");
-            backSel = new Bitmap(ConfigProvider.AppPath + "\\images\\app\\FileBackSel.jpg");
-            fback = new Bitmap(ConfigProvider.AppPath + "\\images\\app\\FolderBack.jpg");
-            fbackSel = new Bitmap(ConfigProvider.AppPath + "\\images\\app\\FolderBackSel.jpg");
+            back = new Bitmap(File.OpenRead(ConfigProvider.AppPath + "\\images\\app\\FileBack.jpg"));
+            backSel = new Bitmap(File.OpenRead(ConfigProvider.AppPath + "\\images\\app\\FileBackSel.jpg"));
+            fback = new Bitmap(File.OpenRead(ConfigProvider.AppPath + "\\images\\app\\FolderBack.jpg"));
+            fbackSel = new Bitmap(File.OpenRead(ConfigProvider.AppPath + "\\images\\app\\FolderBackSel.jpg"));
 
-            WList.Height = this.Height;
+            WList.Height = this.ClientSize.Height;
             WList.Width = this.Width;
 
             WList.Layout = KListControl.KListLayout.Vertical;
@@ -81,10 +81,10 @@ namespace BelteNo
                 {
                     // Going up from "\Windows" finds the backslash at 0 and goes to the root; from
                     // "\Storage Card\Docs" it goes to "\Storage Card".
-                    if (StartPath.LastIndexOf('\\') == 0)
+                    if (StartPath.LastIndexOfAny(new char[] { '\\', '/' }) == 0)
                         Navigate("\\");
                     else
-                        Navigate(StartPath.Substring(0, StartPath.LastIndexOf('\\')));
+                        Navigate(StartPath.Substring(0, StartPath.LastIndexOfAny(new char[] { '\\', '/' })));
                 }
                 else
                     Navigate((string)li.Value);
@@ -120,7 +120,7 @@ namespace BelteNo
                 fi = new FolderKListItem(this.WList, null, null, fback, fbackSel);
                 // The caption is the last path segment plus a backslash to mark a folder; the
                 // value is the full path.
-                WList.AddItem(dir.Substring(dir.LastIndexOf("\\") + 1) + "\\", dir, fi);
+                WList.AddItem(Path.GetFileName(dir) + "\\", dir, fi);
             }
             dirs = null;
             if (!OnlyDirs)
