@@ -1,7 +1,7 @@
 // Stand-in for the Windows Mobile device: its registry is Mono's registry. Mono keeps each
-// process's registry in memory, so a value that another process (a person's tool, the Today
-// screen) writes is read here from the store's file when that file has changed, and taken into
-// this process; RegistryWatch polls a value and calls back when it changes.
+// process's registry in memory, so the values that another process (a person's tool, the Today
+// screen) writes are read here from the key's store file when that file has changed, and taken
+// into this process; RegistryWatch polls a value and calls back when it changes.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -21,7 +21,7 @@ namespace BelteNo.Win32API
         {
             try
             {
-                TakeExternalChange(key, valueName);
+                TakeExternalChange(key);
                 return Registry.GetValue(key, valueName, null);
             }
             catch
@@ -46,55 +46,77 @@ namespace BelteNo.Win32API
         }
 
         /// <summary>
-        /// When the store's file changed since the last look and holds another value than this
-        /// process has, that value was written by another process: take it in.
+        /// When the store's file changed since the last look, another process wrote the key: take
+        /// its values in and write the key back at once (Mono would write this process's copy of
+        /// a changed key three seconds later, over any newer value).
         /// </summary>
-        static void TakeExternalChange(string key, string valueName)
+        static void TakeExternalChange(string key)
         {
             string file = StoreFile(key);
             if (file == null || !File.Exists(file))
                 return;
             DateTime stamp = File.GetLastWriteTimeUtc(file);
-            string id = file + "|" + valueName;
+            DateTime last;
             lock (seen)
             {
-                DateTime last;
-                bool known = seen.TryGetValue(id, out last);
-                seen[id] = stamp;
+                bool known = seen.TryGetValue(file, out last);
+                seen[file] = stamp;
                 if (!known || last == stamp)
                     return;
             }
-            object stored = StoredValue(file, valueName);
-            if (stored != null && !Equals(stored, Registry.GetValue(key, valueName, null)))
-                Registry.SetValue(key, valueName, stored);
+            Dictionary<string, object> stored = StoredValues(file);
+            if (stored == null)
+            {
+                // Read while being written: look again next time.
+                lock (seen)
+                {
+                    seen[file] = last;
+                }
+                return;
+            }
+            bool changed = false;
+            foreach (KeyValuePair<string, object> v in stored)
+            {
+                if (!Equals(v.Value, Registry.GetValue(key, v.Key, null)))
+                {
+                    Registry.SetValue(key, v.Key, v.Value);
+                    changed = true;
+                }
+            }
+            if (changed)
+            {
+                RegistryKey root = key.StartsWith("HKEY_LOCAL_MACHINE") ? Registry.LocalMachine : Registry.CurrentUser;
+                using (RegistryKey k = root.OpenSubKey(key.Substring(key.IndexOf('\\') + 1)))
+                    k.Flush();
+            }
         }
 
-        static object StoredValue(string file, string valueName)
+        static Dictionary<string, object> StoredValues(string file)
         {
+            Dictionary<string, object> values = new Dictionary<string, object>();
             try
             {
                 XmlDocument doc = new XmlDocument();
                 doc.Load(file);
                 foreach (XmlElement v in doc.DocumentElement.GetElementsByTagName("value"))
                 {
-                    if (v.GetAttribute("name") != valueName)
-                        continue;
                     switch (v.GetAttribute("type"))
                     {
-                        case "int": return int.Parse(v.InnerText);
-                        case "qword": return long.Parse(v.InnerText);
-                        case "string": return v.InnerText;
-                        default: return null;
+                        case "int": values[v.GetAttribute("name")] = int.Parse(v.InnerText); break;
+                        case "qword": values[v.GetAttribute("name")] = long.Parse(v.InnerText); break;
+                        case "string": values[v.GetAttribute("name")] = v.InnerText; break;
                     }
                 }
             }
             catch (IOException)
             {
+                return null;
             }
             catch (XmlException)
             {
+                return null;
             }
-            return null;
+            return values;
         }
     }
 

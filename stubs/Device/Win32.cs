@@ -1,8 +1,11 @@
 // Stand-in for the Windows Mobile device's system calls (coredll, ossvcs, aygshell, cellcore).
 // Each call does the plain real thing on this machine:
 // - windows are this process's WinForms controls and MessageWindows, sharing one table of window
-//   procedures (Windows.cs); another program's window counts as IntPtr.Zero;
-// - processes are this machine's processes, a managed .exe runs under mono;
+//   procedures (Windows.cs); another program's window counts as IntPtr.Zero. The window in front
+//   is this process's active form: under Mono, the form that holds the X input focus (with no
+//   window manager a click does not move the focus; `xdotool windowfocus` does);
+// - processes are this machine's processes, a managed .exe runs under mono; the Toolhelp snapshot
+//   names a mono process by the .exe it runs;
 // - the device's registry is Mono's registry. Two values stand for device state:
 //   HKLM\System\State\Power, value On (1 on, 0 off): the power state, watched for the power
 //   notification queues; HKCU\ControlPanel\Notifications\ShellOverrides, value Mode (0 On,
@@ -117,6 +120,9 @@ namespace BelteNo.Win32API
 
         public static IntPtr GetParent(IntPtr hwnd)
         {
+            IntPtr todayItem = Windows.TakenInBy(hwnd);
+            if (todayItem != IntPtr.Zero)
+                return todayItem;
             Control c = Windows.ControlOf(hwnd);
             return c == null || c.Parent == null ? IntPtr.Zero : c.Parent.Handle;
         }
@@ -130,8 +136,14 @@ namespace BelteNo.Win32API
             return f == null || f.IsDisposed ? IntPtr.Zero : Windows.HandleOf(f);
         }
 
+        /// <summary>This process for our windows, the Today screen's for the Today item's, else 0.</summary>
         public static uint GetWindowThreadProcessId(IntPtr hwnd, out uint processId)
         {
+            if (hwnd != IntPtr.Zero && hwnd == Windows.TodayItem())
+            {
+                processId = (uint)hwnd.ToInt32();
+                return 1;
+            }
             if (hwnd != IntPtr.Zero && (Windows.ControlOf(hwnd) != null || Windows.IsMessageWindow(hwnd)))
             {
                 processId = (uint)Process.GetCurrentProcess().Id;
@@ -199,7 +211,7 @@ namespace BelteNo.Win32API
                 try
                 {
                     e.th32ProcessID = (uint)p.Id;
-                    e.szExeFile = p.ProcessName + ".exe";
+                    e.szExeFile = ExeFile(p);
                 }
                 catch
                 {
@@ -208,6 +220,20 @@ namespace BelteNo.Win32API
                 list.Add(e);
             }
             return NewHandle(new Snapshot(list)).ToInt32();
+        }
+
+        /// <summary>
+        /// The program file a process runs: for mono, the .exe it was given (the process name of
+        /// another mono process is "mono-sgen"); else the process name with ".exe".
+        /// </summary>
+        static string ExeFile(Process p)
+        {
+            string[] args = File.ReadAllText("/proc/" + p.Id + "/cmdline").Split('\0');
+            if (Path.GetFileName(args[0]).StartsWith("mono"))
+                foreach (string a in args)
+                    if (a.EndsWith(".exe", StringComparison.OrdinalIgnoreCase))
+                        return Path.GetFileName(a);
+            return p.ProcessName + ".exe";
         }
 
         class Snapshot

@@ -1,8 +1,9 @@
 // Stand-in for the Windows Mobile device: its window manager. One table of window procedures
 // serves MessageWindow and SetWindowLong/CallWindowProc; windows are this process's controls and
 // message windows. The Today item's window (HKLM\Software\FEWidgets, NativeHandle) answers message
-// 1234 carrying a form's handle by sending 1234 to that form, as the Today item does once it has
-// taken the window in.
+// 1234 carrying a form's handle by taking that form in (from then on the form's parent is the Today
+// item's window) and sending 1234 to the form, as the Today item does. The Today item's window
+// belongs to the Today screen's process, whose id is its handle.
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
@@ -21,6 +22,7 @@ namespace BelteNo.Win32API
         static Dictionary<IntPtr, WindowProcCallback> procs = new Dictionary<IntPtr, WindowProcCallback>();
         static Dictionary<IntPtr, IntPtr> procPointers = new Dictionary<IntPtr, IntPtr>();
         static Dictionary<IntPtr, MessageWindow> messageWindows = new Dictionary<IntPtr, MessageWindow>();
+        static Dictionary<IntPtr, IntPtr> takenIn = new Dictionary<IntPtr, IntPtr>();
         static int nextMessageWindow = 0x7E000000;
 
         static readonly WindowProcCallback defaultProc = delegate(IntPtr h, uint m, uint w, uint l) { return 0; };
@@ -75,7 +77,7 @@ namespace BelteNo.Win32API
             return d(hwnd, msg, wParam, lParam);
         }
 
-        static IntPtr TodayItem()
+        public static IntPtr TodayItem()
         {
             object o = DeviceRegistry.Read(@"HKEY_LOCAL_MACHINE\Software\FEWidgets", "NativeHandle");
             return o is int && (int)o != 0 ? new IntPtr((int)o) : IntPtr.Zero;
@@ -86,9 +88,13 @@ namespace BelteNo.Win32API
         {
             if (hwnd != IntPtr.Zero && hwnd == TodayItem())
             {
-                if (msg == TodayAttach && lParam != IntPtr.Zero)
-                    return Send(lParam, TodayAttach, IntPtr.Zero, lParam);
-                return IntPtr.Zero;
+                if (msg != TodayAttach || lParam == IntPtr.Zero)
+                    return IntPtr.Zero;
+                lock (procs)
+                {
+                    takenIn[lParam] = hwnd;
+                }
+                return Send(lParam, TodayAttach, IntPtr.Zero, lParam);
             }
             MessageWindow mw;
             WindowProcCallback proc;
@@ -106,6 +112,17 @@ namespace BelteNo.Win32API
             if (proc != null)
                 return new IntPtr(proc(hwnd, (uint)msg, (uint)wParam.ToInt64(), (uint)lParam.ToInt64()));
             return IntPtr.Zero;
+        }
+
+        /// <summary>The Today item's window for a form it has taken in, else IntPtr.Zero.</summary>
+        public static IntPtr TakenInBy(IntPtr hwnd)
+        {
+            IntPtr parent;
+            lock (procs)
+            {
+                takenIn.TryGetValue(hwnd, out parent);
+            }
+            return parent;
         }
 
         /// <summary>Calls the window's procedure later, on another thread.</summary>

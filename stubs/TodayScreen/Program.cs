@@ -2,7 +2,7 @@
 // Today item does, it writes HKLM\Software\FEWidgets (AppPath, NativeHandle) and starts
 // FEWidgetsToday.exe with an argument as its own process; then it waits for it to end. Its
 // NativeHandle is this process's id; the device stand-in answers message 1234 sent there with a
-// form's handle by sending 1234 to that form, as the Today item does when it takes the window in.
+// form's handle by taking the form in and sending 1234 to it, as the Today item does.
 // Usage: TodayScreen.exe [application folder]   (default: this program's folder)
 using System;
 using System.Diagnostics;
