@@ -41,6 +41,26 @@ namespace FEWidgets.Tests
         }
 
         [Fact]
+        public void WaitingPackagesAreImportedBeforeTheSurfaceAppears()
+        {
+            using (TodayRun run = new TodayRun(""))
+            {
+                Directory.CreateDirectory(Path.Combine(run.AppPath, "install"));
+                using (ZipFile z = new ZipFile())
+                {
+                    z.AddEntry("widget_def.xml", "<Widget UniqueID=\"NEWS\" FriendlyName=\"News\" Version=\"1.0\" Icon=\"icon.jpg\" Widget=\"news.swf\" Width=\"200\" Height=\"80\" IconTop=\"0\" IconLeft=\"0\"/>");
+                    z.AddEntry("icon.jpg", "icon");
+                    z.AddEntry("news.swf", "INIT_WIDGET");
+                    z.Save(Path.Combine(run.AppPath, "install/news.zip"));
+                }
+                run.Start();
+                Assert.True(run.Printed("FLASH CallFunction LoadWidgets("));
+                Assert.True(run.Printed("NEWS;200;80;0;0;"));
+                Assert.Empty(Directory.GetFiles(Path.Combine(run.AppPath, "install")));
+            }
+        }
+
+        [Fact]
         public void WithBatterySavingAnotherWindowInFrontSuspendsAndBringingItBackActivates()
         {
             using (TodayRun run = new TodayRun("<Set Name=\"BatterySaving\" Value=\"true\"/><Set Name=\"SuspendTime\" Value=\"500\"/>"))
