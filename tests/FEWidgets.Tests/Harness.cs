@@ -125,6 +125,15 @@ namespace FEWidgets.Tests
         /// fwmainfp7.swf in the application folder, else \Trusted\fwmainlite.swf.
         /// </summary>
         public Surface(string settings, string widgets, string providers, params string[] movie)
+            : this(new string[0], settings, widgets, providers, movie)
+        {
+        }
+
+        /// <summary>
+        /// layouts are pairs: a layout's name ("l[0]1") and the elements of its file, written into
+        /// layouts\ before the surface starts.
+        /// </summary>
+        public Surface(string[] layouts, string settings, string widgets, string providers, params string[] movie)
         {
             Dialogs.Start();
             foreach (string f in new string[] { "settings.xml", "widgets.xml", "cmd_providers.xml" })
@@ -132,6 +141,8 @@ namespace FEWidgets.Tests
             if (Directory.Exists(Path.Combine(AppPath, "layouts")))
                 Directory.Delete(Path.Combine(AppPath, "layouts"), true);
             Directory.CreateDirectory(Path.Combine(AppPath, "layouts"));
+            for (int i = 0; i + 1 < layouts.Length; i += 2)
+                File.WriteAllText(Path.Combine(AppPath, "layouts/" + layouts[i] + ".xml"), "<Layout>" + layouts[i + 1] + "</Layout>");
             File.WriteAllText(Path.Combine(AppPath, "settings.xml"), "<Settings>\n" + settings + "\n</Settings>");
             File.WriteAllText(Path.Combine(AppPath, "widgets.xml"), "<Widgets>\n" + widgets + "\n</Widgets>");
             File.WriteAllText(Path.Combine(AppPath, "cmd_providers.xml"), providers);

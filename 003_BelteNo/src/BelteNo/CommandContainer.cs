@@ -309,18 +309,16 @@ namespace BelteNo
             
                 lock (SynchRoot)
                 {
-                    // Coordinates are formatted with the current culture here but parsed as
-                    // invariant in CurrentCoords, so the two agree only under cultures that use
-                    // '.' as the decimal point.
-                    _FlashControl.CallFunction("DropWidget", uniqueID + ";" + x.ToString() + ";" + y.ToString()+";"+frame.ToString());
+                    // Coordinates are formatted invariant, as CurrentCoords parses them.
+                    _FlashControl.CallFunction("DropWidget", uniqueID + ";" + x.ToString(CultureInfo.InvariantCulture) + ";" + y.ToString(CultureInfo.InvariantCulture)+";"+frame.ToString());
                     // Widget keys in the layout are the unique ID plus "W". A changed position
                     // raises WidgetMoved; otherwise WidgetDropped is raised.
-                    if (_Control.CurrentLayout.Changed(uniqueID + "W", x.ToString(), y.ToString()))
+                    if (_Control.CurrentLayout.Changed(uniqueID + "W", x.ToString(CultureInfo.InvariantCulture), y.ToString(CultureInfo.InvariantCulture)))
                     {
-                        RiseWidgetMoved(uniqueID, x.ToString(), y.ToString());
+                        RiseWidgetMoved(uniqueID, x.ToString(CultureInfo.InvariantCulture), y.ToString(CultureInfo.InvariantCulture));
                     }
                     else
-                        RiseWidgetDropped(uniqueID, x.ToString(), y.ToString());
+                        RiseWidgetDropped(uniqueID, x.ToString(CultureInfo.InvariantCulture), y.ToString(CultureInfo.InvariantCulture));
                 }
             }
 
@@ -444,7 +442,7 @@ namespace BelteNo
                         i++;
                         c++;
                     }
-                    // The decoded bytes are never written with SetValue in this branch.
+                    k.SetValue(name, data, vt);
                     break;
                 case RegistryValueKind.DWord:
                     // NumberStyles.Any still accepts only decimal text here, not hex, so "255" is

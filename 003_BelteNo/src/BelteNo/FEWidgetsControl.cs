@@ -510,11 +510,9 @@ namespace BelteNo
                     #region Widget Drawer/Bar status (hide/show)
                     case "BAR_STATUS":
                         Log.Write("BAR_STATUS");
-                        // The flag is true only for "V", but the stored config is "true" only for
-                        // "T". These two values do not match.
                         BarHideStatus = cmd.args == "V"; //hide/show
 
-                        MainConfigProvider.SetConfig("BarHideStatus", cmd.args == "T" ? "true" : "false");
+                        MainConfigProvider.SetConfig("BarHideStatus", cmd.args == "V" ? "true" : "false");
                         break;
                     #endregion
 
@@ -779,7 +777,7 @@ namespace BelteNo
 
                         atemp = FlashControl.GetVariable(parms[2]);
 
-                        key = CommandsContainer.GetRegistryKey(parms[0], false);
+                        key = CommandsContainer.GetRegistryKey(parms[0], true);
                         if (atemp != null && key != null)
                             CommandsContainer.SetRegistryValue(key, parms[1], atemp);
                         break;
@@ -789,7 +787,7 @@ namespace BelteNo
                         parms = cmd.args.Split(',');
                         atemp = parms[2];
 
-                        key = CommandsContainer.GetRegistryKey(parms[0], false);
+                        key = CommandsContainer.GetRegistryKey(parms[0], true);
                         if (atemp != null && key != null)
                             CommandsContainer.SetRegistryValue(key, parms[1], atemp);
                         break;
@@ -1135,9 +1133,9 @@ namespace BelteNo
 
                         count++;
 
-                        // When a required attribute is missing, the fields already appended stay
-                        // in the builder. The record is cut short and later records shift against
-                        // the format.
+                        // When a required attribute is missing, the fields already appended are
+                        // taken back out, so no cut-short record shifts the later ones.
+                        int start = sbuilder.Length;
                         if (xtr.MoveToAttribute("Icon") == false)
                         {
                             FMessageBox.Show("Missing Icon specification. Line:" + xtr.LineNumber);
@@ -1147,6 +1145,7 @@ namespace BelteNo
                         if (xtr.MoveToAttribute("Widget") == false)
                         {
                             FMessageBox.Show("Missing Widget specification. Line:" + xtr.LineNumber);
+                            sbuilder.Length = start;
                             continue;
                         }
                         sbuilder.Append(";");
@@ -1154,6 +1153,7 @@ namespace BelteNo
                         if (xtr.MoveToAttribute("UniqueID") == false)
                         {
                             FMessageBox.Show("Missing UniqueID. Line:" + xtr.LineNumber);
+                            sbuilder.Length = start;
                             continue;
                         }
                         sbuilder.Append(";");
@@ -1161,6 +1161,7 @@ namespace BelteNo
                         if (xtr.MoveToAttribute("Width") == false)
                         {
                             FMessageBox.Show("Missing Width specification. Line:" + xtr.LineNumber);
+                            sbuilder.Length = start;
                             continue;
                         }
                         sbuilder.Append(";");
@@ -1168,6 +1169,7 @@ namespace BelteNo
                         if (xtr.MoveToAttribute("Height") == false)
                         {
                             FMessageBox.Show("Missing Height specification. Line:" + xtr.LineNumber);
+                            sbuilder.Length = start;
                             continue;
                         }
                         sbuilder.Append(";");
@@ -1175,6 +1177,7 @@ namespace BelteNo
                         if (xtr.MoveToAttribute("IconTop") == false)
                         {
                             FMessageBox.Show("Missing IconTop specification. Line:" + xtr.LineNumber);
+                            sbuilder.Length = start;
                             continue;
                         }
                         sbuilder.Append(";");
@@ -1182,6 +1185,7 @@ namespace BelteNo
                         if (xtr.MoveToAttribute("IconLeft") == false)
                         {
                             FMessageBox.Show("Missing IconLeft specification. Line:" + xtr.LineNumber);
+                            sbuilder.Length = start;
                             continue;
                         }
                         sbuilder.Append(";");
@@ -1416,7 +1420,7 @@ namespace BelteNo
             if (ReloadOnDeactivate)
             {
                 Log.Write("Begun fwmainlite.swf loading");
-                FlashControl.LoadMovie("file://Trusted\\fwmainlite.swf");
+                FlashControl.LoadMovie("file://\\Trusted\\fwmainlite.swf");
 
                 FlashControl.Quality = oldQuality;
                 oldQuality = null;
