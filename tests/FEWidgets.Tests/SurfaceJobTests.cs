@@ -295,7 +295,7 @@ namespace FEWidgets.Tests
         }
 
         [Fact]
-        public void BrowseFilesGivesTheChosenFileOrNothing()
+        public void BrowseFilesShowsTheFileSelectorAndCancelGivesNothing()
         {
             using (Surface s = new Surface("", "", "<Providers/>", Margin, "INIT_APP", "BROWSE_FILES " + Surface.AppPath + ",*.xml,_root.b"))
             {
