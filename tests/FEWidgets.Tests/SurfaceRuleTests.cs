@@ -85,8 +85,8 @@ namespace FEWidgets.Tests
                 Assert.True(Wait.Until(() => s.Calls.Count(c => c == reload) == 2));
                 Assert.True(Started(s));
 
-                s.Control.Suspend();
-                Assert.True(Wait.Until(() => s.Calls.Count(c => c == closed) == 2));
+                s.Control.Suspend(); // a suspend after the first one waits a fixed 4 s
+                Assert.True(Wait.Until(() => s.Calls.Count(c => c == closed) == 2, 15000));
                 s.Play("CONT_DEACT");
                 Assert.True(Wait.Until(() => s.Control.State == ControlState.Suspended));
                 s.Form.Invoke((MethodInvoker)delegate
@@ -95,7 +95,7 @@ namespace FEWidgets.Tests
                     s.Control.Suspend();
                     Assert.Equal(ControlState.SuspendPending, s.Control.State);
                 });
-                Assert.True(Wait.Until(() => s.Calls.Count(c => c == closed) == 3));
+                Assert.True(Wait.Until(() => s.Calls.Count(c => c == closed) == 3, 15000));
                 Assert.Equal(3, s.Calls.Count(c => c == reload));
             }
         }
