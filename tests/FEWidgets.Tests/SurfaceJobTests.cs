@@ -77,6 +77,11 @@ namespace FEWidgets.Tests
     public class SurfaceJobTests
     {
         public const string Margin = "$_root.FEWidgetsAPI.DownMargin 0";
+        /// <summary>
+        /// The full player's movie, fwmainfp7.swf in the tests' own folder; the suspend and power
+        /// tests need the lite one, \Trusted\fwmainlite.swf, which other programs' tests also write.
+        /// </summary>
+        public const string Fp7 = "<Set Name=\"UseFlash7\" Value=\"true\"/>";
         public const string Clock = "<Widget Icon=\"c.png\" Widget=\"c.swf\" UniqueID=\"CLOCK\" Width=\"100\" Height=\"50\" IconTop=\"1\" IconLeft=\"2\"/>";
 
         /// <summary>Set elements of settings.xml from name, value pairs.</summary>
@@ -128,7 +133,7 @@ namespace FEWidgets.Tests
         public void InitAppLoadsProvidersSettingsWidgetsAndLayout()
         {
             using (Surface s = new Surface(new[] { "l[0]1", Widget("CLOCK", "10", "20") },
-                Sets("Quality", "medium", "WidgetsLocked", "true", "BarButtonMarginIncrease", "4"), Clock, Recorder.List,
+                Fp7 + Sets("Quality", "medium", "WidgetsLocked", "true", "BarButtonMarginIncrease", "4"), Clock, Recorder.List,
                 "$_root.FEWidgetsAPI.DownMargin 3", "INIT_APP"))
             {
                 Assert.True(s.Called("CallFunction ScaleButton()"));
@@ -151,7 +156,7 @@ namespace FEWidgets.Tests
             Console.SetOut(output);
             try
             {
-                using (Surface s = new Surface(Sets("HapticTimeout", "300"), "", "<Providers/>", Margin, "INIT_APP", "@PRESS a"))
+                using (Surface s = new Surface(Fp7 + Sets("HapticTimeout", "300"), "", "<Providers/>", Margin, "INIT_APP", "@PRESS a"))
                 {
                     Assert.True(Wait.Until(() => printed("LED 0 (vibrator): on")));
                     int on = Environment.TickCount;
@@ -168,7 +173,7 @@ namespace FEWidgets.Tests
         [Fact]
         public void BarStatusAndWidgetsLockAreStoredInSettings()
         {
-            using (Surface s = new Surface("", "", "<Providers/>", Margin, "INIT_APP", "BAR_STATUS V", "WIDGETS_LOCK T"))
+            using (Surface s = new Surface(Fp7, "", "<Providers/>", Margin, "INIT_APP", "BAR_STATUS V", "WIDGETS_LOCK T"))
             {
                 Assert.True(Wait.Until(() => Setting("WidgetsLocked") == "true"));
                 Assert.Equal("true", Setting("BarHideStatus"));
@@ -178,7 +183,7 @@ namespace FEWidgets.Tests
         [Fact]
         public void WidgetChangesAreSavedTwentySecondsLaterAndRaisedToProviders()
         {
-            using (Surface s = new Surface("", "", Recorder.List, Margin, "INIT_APP",
+            using (Surface s = new Surface(Fp7, "", Recorder.List, Margin, "INIT_APP",
                 "WDROP CLOCKW,10,20", "WMOVED CLOCKW,30,40", "WDROP NOTEW,5,6", "WREMOVE NOTEW", "BGCHANGED bg.jpg"))
             {
                 Assert.True(Recorder.Saw("Closed NOTE 0 0"));
@@ -194,7 +199,7 @@ namespace FEWidgets.Tests
         public void SwitchLayoutsSetSavesBothAndAppliesTheOtherSet()
         {
             using (Surface s = new Surface(new[] { "l[0]1", Widget("KLAYOUT", "5", "6") + Widget("CLOCK", "1", "1"), "l[1]1", Widget("NOTE", "7", "8") },
-                "", "", "<Providers/>", Margin, "INIT_APP", "SWITCH_LAYOUTS_SET 1"))
+                Fp7, "", "<Providers/>", Margin, "INIT_APP", "SWITCH_LAYOUTS_SET 1"))
             {
                 Assert.True(s.Called("CallFunction RaiseEvent(LayoutChanged\t1)"));
                 Assert.Contains("CallFunction LayoutWidgets(;1;NOTEW;7;8;KLAYOUTW;5;6)", s.Calls);
@@ -213,8 +218,15 @@ namespace FEWidgets.Tests
             string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "fewlaunch" + Guid.NewGuid().ToString("N"))).FullName;
             File.WriteAllText(dir + "/run.sh", "#!/bin/sh\ntouch " + dir + "/ran\n");
             System.Diagnostics.Process.Start("chmod", "+x " + dir + "/run.sh").WaitForExit();
-            using (Surface s = new Surface("", "", "<Providers/>", Margin, "INIT_APP", "LAUNCH " + dir.Replace('/', '\\') + "\\run.sh"))
-                Assert.True(Wait.Until(() => File.Exists(dir + "/ran")));
+            try
+            {
+                using (Surface s = new Surface(Fp7, "", "<Providers/>", Margin, "INIT_APP", "LAUNCH " + dir.Replace('/', '\\') + "\\run.sh"))
+                    Assert.True(Wait.Until(() => File.Exists(dir + "/ran")));
+            }
+            finally
+            {
+                Directory.Delete(dir, true);
+            }
         }
 
         [Fact]
@@ -224,11 +236,18 @@ namespace FEWidgets.Tests
             foreach (string f in new[] { "a.txt", "b.png", "c.doc" })
                 File.WriteAllText(Path.Combine(dir, f), "");
             Directory.CreateDirectory(dir + "/sub");
-            using (Surface s = new Surface("", "", "<Providers/>", Margin, "INIT_APP",
-                "FILELIST " + dir + ",_root.f,*.txt|*.png", "DIRLIST " + dir + ",_root.d"))
+            try
             {
-                Assert.True(s.Called("SetVariable _root.d = " + dir + "/sub"));
-                Assert.Contains("SetVariable _root.f = " + dir + "/a.txt," + dir + "/b.png", s.Calls);
+                using (Surface s = new Surface(Fp7, "", "<Providers/>", Margin, "INIT_APP",
+                    "FILELIST " + dir + ",_root.f,*.txt|*.png", "DIRLIST " + dir + ",_root.d"))
+                {
+                    Assert.True(s.Called("SetVariable _root.d = " + dir + "/sub"));
+                    Assert.Contains("SetVariable _root.f = " + dir + "/a.txt," + dir + "/b.png", s.Calls);
+                }
+            }
+            finally
+            {
+                Directory.Delete(dir, true);
             }
         }
 
@@ -244,7 +263,7 @@ namespace FEWidgets.Tests
             }
             try
             {
-                using (Surface s = new Surface("", "", "<Providers/>", Margin, "$_root.d 42", "INIT_APP",
+                using (Surface s = new Surface(Fp7, "", "<Providers/>", Margin, "$_root.d 42", "INIT_APP",
                     "WRITE_REG " + key + ",S,hello", "WRITE_REG_VAR " + key + ",D,_root.d", "WRITE_REG " + key + ",B,1aFF",
                     "READ_REG " + key + ",S,_root.s", "READ_REG " + key + ",None,_root.n", "READ_REG HKCU\\Software\\FEWidgetsNoSuchKey,S,_root.k"))
                 {
@@ -269,7 +288,7 @@ namespace FEWidgets.Tests
         {
             string file = Path.Combine(Surface.AppPath, "wconfig.xml");
             File.Delete(file);
-            using (Surface s = new Surface("", "", "<Providers/>", Margin, "INIT_APP",
+            using (Surface s = new Surface(Fp7, "", "<Providers/>", Margin, "INIT_APP",
                 "SAVE_CONFIG " + file + ",Color,red,blue", "SAVE_CONFIG " + file + ",Size,3", "LOAD_CONFIG " + file + ",color,_root.c",
                 "LOAD_CONFIGM " + file + ",size|none|color,_root.m", "REMOVE_CONFIG " + file + ",size", "LOAD_CONFIG " + file + ",size,_root.s"))
             {
@@ -282,7 +301,7 @@ namespace FEWidgets.Tests
         [Fact]
         public void TextAndListInputGiveWhatThePersonChose()
         {
-            using (Surface s = new Surface("", "", "<Providers/>", Margin, "INIT_APP",
+            using (Surface s = new Surface(Fp7, "", "<Providers/>", Margin, "INIT_APP",
                 "TEXT_INPUT Your name,_root.t", "LIST_INPUT Colour,Red|r|Blue|b,_root.l,true"))
             {
                 Form f = Dialogs.WaitForForm("TextInput");
@@ -297,7 +316,7 @@ namespace FEWidgets.Tests
         [Fact]
         public void BrowseFilesShowsTheFileSelectorAndCancelGivesNothing()
         {
-            using (Surface s = new Surface("", "", "<Providers/>", Margin, "INIT_APP", "BROWSE_FILES " + Surface.AppPath + ",*.xml,_root.b"))
+            using (Surface s = new Surface(Fp7, "", "<Providers/>", Margin, "INIT_APP", "BROWSE_FILES " + Surface.AppPath + ",*.xml,_root.b"))
             {
                 Form f = Dialogs.WaitForForm("FileSelector");
                 Assert.NotNull(f);
@@ -309,7 +328,7 @@ namespace FEWidgets.Tests
         [Fact]
         public void OtherCommandsGoToTheProviderThatRegisteredThem()
         {
-            using (Surface s = new Surface("", "", Recorder.List, Margin, "INIT_APP", "ECHO _root.e", "NOPE x"))
+            using (Surface s = new Surface(Fp7, "", Recorder.List, Margin, "INIT_APP", "ECHO _root.e", "NOPE x"))
             {
                 Assert.True(s.Called("SetVariable _root.e = echo"));
                 Assert.True(Recorder.Saw("ECHO _root.e"));
@@ -382,7 +401,7 @@ namespace FEWidgets.Tests
         public void RotationAppliesTheLandscapeLayout()
         {
             using (Surface s = new Surface(new[] { "l[0]0", Widget("CLOCK", "50", "5"), "l[0]1", Widget("CLOCK", "10", "20") },
-                "", "", "<Providers/>", Margin, "INIT_APP"))
+                Fp7, "", "<Providers/>", Margin, "INIT_APP"))
             {
                 Assert.True(Started(s));
                 Assert.Contains("CallFunction LayoutWidgets(;0;CLOCKW;10;20)", s.Calls);

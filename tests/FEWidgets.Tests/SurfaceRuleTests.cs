@@ -14,7 +14,7 @@ namespace FEWidgets.Tests
         [Fact]
         public void WidgetsLackingAnAttributeOrDisabledAreLeftOutWhole()
         {
-            using (Surface s = new Surface("", "<Widget Icon=\"a.png\" Widget=\"a.swf\" UniqueID=\"A\" Height=\"1\" IconTop=\"2\" IconLeft=\"3\"/>\n"
+            using (Surface s = new Surface(Fp7, "<Widget Icon=\"a.png\" Widget=\"a.swf\" UniqueID=\"A\" Height=\"1\" IconTop=\"2\" IconLeft=\"3\"/>\n"
                 + "<Widget Disabled=\"true\" Icon=\"d.png\" Widget=\"d.swf\" UniqueID=\"D\" Width=\"1\" Height=\"1\" IconTop=\"2\" IconLeft=\"3\"/>\n" + Clock,
                 "<Providers/>", Margin, "INIT_APP"))
             {
@@ -27,14 +27,14 @@ namespace FEWidgets.Tests
         public void StartupRestoresTheLayoutSetLastUsed()
         {
             using (Surface s = new Surface(new[] { "l[0]0", "", "l[0]1", Widget("CLOCK", "1", "1"), "l[1]1", Widget("NOTE", "7", "8") },
-                Sets("CurrentLayout", "l[1]"), "", "<Providers/>", Margin, "INIT_APP"))
+                Fp7 + Sets("CurrentLayout", "l[1]"), "", "<Providers/>", Margin, "INIT_APP"))
                 Assert.True(s.Called("CallFunction LayoutWidgets(;1;NOTEW;7;8)"));
         }
 
         [Fact]
         public void ProviderDropsKeepCoordinatesThatCurrentCoordsReadsBackUnderAnyCulture()
         {
-            using (Surface s = new Surface("", "", Recorder.List, Margin, "INIT_APP"))
+            using (Surface s = new Surface(Fp7, "", Recorder.List, Margin, "INIT_APP"))
             {
                 Assert.True(Started(s));
                 CultureInfo culture = Thread.CurrentThread.CurrentCulture;
