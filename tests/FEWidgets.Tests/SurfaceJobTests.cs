@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Drawing.Imaging;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -314,14 +315,44 @@ namespace FEWidgets.Tests
         }
 
         [Fact]
-        public void BrowseFilesShowsTheFileSelectorAndCancelGivesNothing()
+        public void BrowseFilesGivesTheTappedFileOrNothingOnCancel()
         {
-            using (Surface s = new Surface(Fp7, "", "<Providers/>", Margin, "INIT_APP", "BROWSE_FILES " + Surface.AppPath + ",*.xml,_root.b"))
+            Directory.CreateDirectory(Path.Combine(Surface.AppPath, "images/app"));
+            foreach (string name in new[] { "FileBack", "FileBackSel", "FolderBack", "FolderBackSel" })
+                using (Bitmap b = new Bitmap(240, 40))
+                    b.Save(Path.Combine(Surface.AppPath, "images/app/" + name + ".jpg"), ImageFormat.Jpeg);
+            string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "fewbrowse" + Guid.NewGuid().ToString("N"))).FullName;
+            File.WriteAllText(dir + "/a.xml", "");
+            File.WriteAllText(dir + "/b.txt", "");
+            try
             {
-                Form f = Dialogs.WaitForForm("FileSelector");
-                Assert.NotNull(f);
-                f.Invoke((MethodInvoker)delegate { f.Menu.MenuItems[1].PerformClick(); });
-                Assert.True(s.Called("SetVariable _root.b = "));
+                using (Surface s = new Surface(Fp7, "", "<Providers/>", Margin, "INIT_APP",
+                    "BROWSE_FILES " + dir + ",*.xml,_root.b", "BROWSE_FILES " + dir + ",*.xml,_root.c"))
+                {
+                    Form f = Dialogs.WaitForForm("FileSelector"), first = f;
+                    try
+                    {
+                        // Rows: "..." then a.xml; a tap before the list is laid out finds no row.
+                        for (int i = 0; i < 20 && !first.IsDisposed && first.Visible; i++)
+                        {
+                            Ui.TapList(f, ((KListControl)f.Controls["WList"]).ItemHeight * 3 / 2);
+                            Wait.Until(() => first.IsDisposed || !first.Visible, 500);
+                        }
+                        Assert.True(s.Called("SetVariable _root.b = " + dir + "/a.xml"));
+                        Assert.True(Wait.Until(() => (f = Dialogs.Find("FileSelector")) != null && f != first && f.Visible));
+                        Ui.Menu(f, "Cancel");
+                        Assert.True(s.Called("SetVariable _root.c = "));
+                    }
+                    finally
+                    {
+                        if ((f = Dialogs.Find("FileSelector")) != null)
+                            Ui.Menu(f, "Cancel");
+                    }
+                }
+            }
+            finally
+            {
+                Directory.Delete(dir, true);
             }
         }
 
