@@ -154,6 +154,11 @@ namespace FEWidgets.Tests
             ui = new Thread(delegate ()
             {
                 Form = new FEWidgetsForm();
+                // Apart from the dialogs the surface opens on its command thread: Mono's X11 driver
+                // keeps one caret for all threads, and a repaint of the surface while a closing
+                // dialog's thread takes its caret down can crash the process.
+                Form.StartPosition = FormStartPosition.Manual;
+                Form.Location = new System.Drawing.Point(800, 0);
                 Control = Form.FEWControl;
                 Flash = (FlashPlayer)Control.FlashControl;
                 created.Set();
