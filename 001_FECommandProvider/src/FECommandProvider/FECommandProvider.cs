@@ -323,7 +323,8 @@ namespace FECommandProvider
                               {
                                   System.IO.File.Delete(cmds[1]);
                               }
-                              resized.Save(cmds[1], System.Drawing.Imaging.ImageFormat.Jpeg);
+                              using (System.IO.FileStream fs = System.IO.File.Create(cmds[1]))
+                                  resized.Save(fs, System.Drawing.Imaging.ImageFormat.Jpeg);
                               _Container.SetVariable(cmds[2], numbSq + "|true");
                               resized.Dispose();
                               sel.Dispose();
@@ -373,7 +374,8 @@ namespace FECommandProvider
               {
                   System.IO.File.Delete(cmds[1]);
               }
-              orig.Save(cmds[1], System.Drawing.Imaging.ImageFormat.Jpeg);
+              using (System.IO.FileStream fs = System.IO.File.Create(cmds[1]))
+                  orig.Save(fs, System.Drawing.Imaging.ImageFormat.Jpeg);
               _Container.SetVariable(cmds[2], numbSq + "|true");
               orig.Dispose();
 
@@ -467,7 +469,8 @@ namespace FECommandProvider
                               {
                                   System.IO.File.Delete(cmds[1]);
                               }
-                              orig.Save(cmds[1], System.Drawing.Imaging.ImageFormat.Jpeg);
+                              using (System.IO.FileStream fs = System.IO.File.Create(cmds[1]))
+                                  orig.Save(fs, System.Drawing.Imaging.ImageFormat.Jpeg);
                               _Container.SetVariable(cmds[2], "true");
                               orig.Dispose();
                               sel.Dispose();
@@ -550,7 +553,8 @@ namespace FECommandProvider
                   {
                       System.IO.File.Delete(cmds[1]);
                   }
-                  orig.Save(cmds[1], System.Drawing.Imaging.ImageFormat.Jpeg);
+                  using (System.IO.FileStream fs = System.IO.File.Create(cmds[1]))
+                      orig.Save(fs, System.Drawing.Imaging.ImageFormat.Jpeg);
                   _Container.SetVariable(cmds[2], "true");
                   orig.Dispose();
               }
@@ -600,7 +604,7 @@ namespace FECommandProvider
               }
               catch
               {
-                  FMessageBox.Show("GET_SYS_VALUE: Invalid Property");
+                  FMessageBox.Show("SET_SOUND_PROFILE: Invalid Property");
                   break;
               }
               #endregion
