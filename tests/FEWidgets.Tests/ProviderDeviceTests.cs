@@ -16,10 +16,13 @@ namespace FEWidgets.Tests
         const string Sound = @"HKEY_CURRENT_USER\ControlPanel\Notifications\ShellOverrides";
         readonly object angle = Registry.GetValue(Rotation, "Angle", null);
         readonly object mode = Registry.GetValue(Sound, "Mode", null);
+        readonly bool hadGdi = Registry.LocalMachine.OpenSubKey(@"System\GDI") != null;
 
         public void Dispose()
         {
             Restore(Rotation, "Angle", angle);
+            if (!hadGdi)
+                Registry.LocalMachine.DeleteSubKeyTree(@"System\GDI", false);
             Restore(Sound, "Mode", mode);
             Registry.CurrentUser.DeleteSubKeyTree(@"Software\FEWidgetsProviderTests", false);
         }

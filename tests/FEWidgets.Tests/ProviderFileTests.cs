@@ -24,15 +24,18 @@ namespace FEWidgets.Tests
         const string Player = @"HKEY_CURRENT_USER\Software\A_C\S2P";
         readonly bool hadPlayer = Registry.CurrentUser.OpenSubKey(@"Software\A_C") != null;
         readonly object status = Registry.GetValue(Player, "Status", null), title = Registry.GetValue(Player, "CurrentTitle", null);
+        readonly string store = Environment.GetEnvironmentVariable("DEVICE_POCKETOUTLOOK");
 
         public ProviderFileTests()
         {
             Directory.CreateDirectory(dir);
             device = Surface.AppPath + "\\" + Path.GetFileName(dir) + "\\";
+            Environment.SetEnvironmentVariable("DEVICE_POCKETOUTLOOK", Path.Combine(dir, "pocketoutlook.xml"));
         }
 
         public void Dispose()
         {
+            Environment.SetEnvironmentVariable("DEVICE_POCKETOUTLOOK", store);
             Directory.Delete(dir, true);
             File.Delete(outside);
             File.Delete(beside);
@@ -46,6 +49,21 @@ namespace FEWidgets.Tests
                             k.DeleteValue(v.Key, false);
                         else
                             k.SetValue(v.Key, v.Value);
+        }
+
+        static Bitmap Filled(int width, int height, Color color)
+        {
+            Bitmap b = new Bitmap(width, height);
+            using (Graphics g = Graphics.FromImage(b))
+                g.Clear(color);
+            return b;
+        }
+
+        static void Jpeg(string file, Bitmap b)
+        {
+            using (b)
+            using (FileStream f = File.Create(file))
+                b.Save(f, ImageFormat.Jpeg);
         }
 
         static Size JpegSize(string file, Color pixel)
@@ -83,42 +101,93 @@ namespace FEWidgets.Tests
         [Fact]
         public void ExtractIconAndContactImgSaveResizedJpegsAtDevicePaths()
         {
-            using (Bitmap b = new Bitmap(32, 32))
-            {
-                using (Graphics g = Graphics.FromImage(b))
-                    g.Clear(Color.Red);
-                using (FileStream f = File.Create(Path.Combine(dir, "app.ico")))
-                    Icon.FromHandle(b.GetHicon()).Save(f);
-                using (FileStream f = File.Create(Path.Combine(dir, "john.jpg")))
-                    b.Save(f, ImageFormat.Jpeg);
-            }
+            using (Bitmap b = Filled(32, 32, Color.Red))
+            using (FileStream f = File.Create(Path.Combine(dir, "app.ico")))
+                Icon.FromHandle(b.GetHicon()).Save(f);
+            Jpeg(Path.Combine(dir, "john.jpg"), Filled(32, 32, Color.Red));
             File.WriteAllText(Path.Combine(dir, "exe.lnk"), "26#\"\\Program Files\\Tool\\tool.exe\" -x");
             File.WriteAllText(Path.Combine(dir, "doc.lnk"), "22#\\My Documents\\notes.txt");
-            string store = Environment.GetEnvironmentVariable("DEVICE_POCKETOUTLOOK");
-            Environment.SetEnvironmentVariable("DEVICE_POCKETOUTLOOK", Path.Combine(dir, "pocketoutlook.xml"));
             File.WriteAllText(Path.Combine(dir, "pocketoutlook.xml"), "<PocketOutlook><Contact Oid='1' FileAs='Doe, John' MobileTelephoneNumber='555'"
                 + " Picture='" + Path.Combine(dir, "john.jpg") + "'/></PocketOutlook>");
             string ico = "EXTRACT_ICON " + device + "app.ico," + device;
-            try
-            {
-                using (Surface s = ProviderRun.Run(ico + "big.jpg,_root.big,false,true", ico + "small.jpg,_root.small,false,false",
+            using (Surface s = ProviderRun.Run(ico + "big.jpg,_root.big,false,true", ico + "small.jpg,_root.small,false,false",
                     ico + "sized.jpg,_root.sized,false,true,20x10", "EXTRACT_ICON " + device + "exe.lnk," + device + "exe.jpg,_root.exe,false,true",
-                    "EXTRACT_ICON " + device + "doc.lnk," + device + "doc.jpg,_root.doc,false,true",
-                    "EXTRACT_ICON " + device + "game.mscr," + device + "game.jpg,_root.mscr,false,true",
-                    "CONTACT_IMG 1," + device + "c1.jpg,_root.img,24,12,false"))
+                "EXTRACT_ICON " + device + "doc.lnk," + device + "doc.jpg,_root.doc,false,true",
+                "EXTRACT_ICON " + device + "game.mscr," + device + "game.jpg,_root.mscr,false,true",
+                "CONTACT_IMG 1," + device + "c1.jpg,_root.img,24,12,false"))
+            {
+                Assert.True(s.Called(ProviderRun.Done));
+                Assert.Equal(new[] { "true", "true", "true", "exe", "lnk", "exe", "555|||true" }, Array.ConvertAll(
+                    new[] { "big", "small", "sized", "exe", "doc", "mscr", "img" }, v => ProviderRun.Variable(s, "_root." + v)));
+                Assert.Equal(new Size(32, 32), JpegSize(Path.Combine(dir, "big.jpg"), Color.Red));
+                Assert.Equal(new Size(16, 16), JpegSize(Path.Combine(dir, "small.jpg"), Color.Red));
+                Assert.Equal(new Size(20, 10), JpegSize(Path.Combine(dir, "sized.jpg"), Color.Red));
+                Assert.Equal(new Size(24, 12), JpegSize(Path.Combine(dir, "c1.jpg"), Color.Red));
+            }
+        }
+
+        /// <summary>
+        /// Waits for a dialog other than the last one, then taps its list at y until it closes (its
+        /// list is laid out as it loads).
+        /// </summary>
+        static Form Tap(string name, Form last, int y)
+        {
+            Form f = null;
+            Assert.True(Wait.Until(delegate { f = Dialogs.Find(name); return f != null && f != last && f.Visible; }));
+            Assert.True(Wait.Until(delegate
+            {
+                try
+                {
+                    Ui.TapList(f, y);
+                }
+                catch (InvalidOperationException)
+                {
+                    // The dialog's window is being made again as it loads.
+                }
+                return !f.Visible;
+            }));
+            return f;
+        }
+
+        [Fact]
+        public void BrowsingTakesThePictureTappedInFileSelectorAndSelectExistingContactTheTappedContact()
+        {
+            Directory.CreateDirectory(Path.Combine(dir, "images/app"));
+            foreach (string name in new[] { "FileBack", "FileBackSel", "FolderBack", "FolderBackSel", "ContactsBack", "ContactsBackSel" })
+                Jpeg(Path.Combine(dir, "images/app/" + name + ".jpg"), new Bitmap(240, 40));
+            Jpeg(Path.Combine(dir, "photo.jpg"), Filled(60, 40, Color.Lime));
+            File.WriteAllText(Path.Combine(dir, "pocketoutlook.xml"), "<PocketOutlook><Contact Oid='1' FileAs='Doe, John' MobileTelephoneNumber='555'/>"
+                + "<Contact Oid='2' FileAs='Roe, Jane'/></PocketOutlook>");
+            using (Surface s = ProviderRun.Run())
+            {
+                try
                 {
                     Assert.True(s.Called(ProviderRun.Done));
-                    Assert.Equal(new[] { "true", "true", "true", "exe", "lnk", "exe", "555|||true" }, Array.ConvertAll(
-                        new[] { "big", "small", "sized", "exe", "doc", "mscr", "img" }, v => ProviderRun.Variable(s, "_root." + v)));
-                    Assert.Equal(new Size(32, 32), JpegSize(Path.Combine(dir, "big.jpg"), Color.Red));
-                    Assert.Equal(new Size(16, 16), JpegSize(Path.Combine(dir, "small.jpg"), Color.Red));
-                    Assert.Equal(new Size(20, 10), JpegSize(Path.Combine(dir, "sized.jpg"), Color.Red));
-                    Assert.Equal(new Size(24, 12), JpegSize(Path.Combine(dir, "c1.jpg"), Color.Red));
+                    // The selector starts in the application folder: "...", "images\", "photo.jpg".
+                    BelteNo.Config.ConfigProvider.AppPath = dir;
+                    Dialogs.Answer = DialogResult.Yes;
+                    s.Play("CONTACT_IMG 1," + device + "z1.jpg,_root.img,24,12,true",
+                        "EXTRACT_ICON " + device + "app.ico," + device + "z2.jpg,_root.icon,true,false", "SELECT_EXISTING_CONTACT _root.sel");
+                    Form first = Tap("FileSelector", null, 100);
+                    Tap("FileSelector", first, 100);
+                    Tap("ContactSelector", null, 60);
+                    Assert.True(s.Called("SetVariable _root.img = 555|||true"));
+                    Assert.True(s.Called("SetVariable _root.icon = true"));
+                    Assert.True(s.Called("SetVariable _root.sel = Roe, Jane|2\0"));
+                    Assert.Equal(new Size(24, 12), JpegSize(Path.Combine(dir, "z1.jpg"), Color.Lime));
+                    Assert.Equal(new Size(16, 16), JpegSize(Path.Combine(dir, "z2.jpg"), Color.Lime));
                 }
-            }
-            finally
-            {
-                Environment.SetEnvironmentVariable("DEVICE_POCKETOUTLOOK", store);
+                finally
+                {
+                    Dialogs.Answer = DialogResult.OK;
+                    BelteNo.Config.ConfigProvider.AppPath = Surface.AppPath;
+                    foreach (string name in new[] { "FileSelector", "ContactSelector" })
+                    {
+                        Form f = Dialogs.Find(name);
+                        if (f != null && f.Visible)
+                            f.Invoke(new MethodInvoker(f.Close));
+                    }
+                }
             }
         }
 

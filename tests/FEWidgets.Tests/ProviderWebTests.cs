@@ -21,11 +21,9 @@ namespace FEWidgets.Tests
         {
             List<string> movie = new List<string> { "$_root.FEWidgetsAPI.DownMargin 0", "INIT_APP" };
             movie.AddRange(lines);
-            movie.Add(DoneLine);
+            movie.Add("READ_REG HKLM\\Software\\NoSuchKey,Value,_root.done");
             return new Surface("<Set Name=\"UseFlash7\" Value=\"true\"/>", "", Surface.Providers, movie.ToArray());
         }
-
-        public const string DoneLine = "READ_REG HKLM\\Software\\NoSuchKey,Value,_root.done";
 
         public static string Event(string name, string value)
         {
