@@ -66,7 +66,7 @@ namespace FEWidgets.Tests
                 if (!p.WaitForExit(60000))
                 {
                     p.Kill();
-                    Assert.True(false, "WInstaller.exe " + args + " did not end in 60 s (-install and -uninstall wait while FEWidgets or FEWidgetsToday runs on this machine)");
+                    Assert.Fail("WInstaller.exe " + args + " did not end in 60 s (-install and -uninstall wait while FEWidgets or FEWidgetsToday runs on this machine)");
                 }
                 Assert.Equal(0, p.ExitCode);
             }
