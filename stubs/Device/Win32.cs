@@ -78,7 +78,6 @@ namespace BelteNo.Win32API
         /// </summary>
         public static IntPtr GetWindow(IntPtr hwnd, int cmd)
         {
-            List<IntPtr> siblings = new List<IntPtr>();
             if (cmd == GW_CHILD)
             {
                 foreach (IntPtr h in Windows.Children(hwnd))
@@ -88,7 +87,8 @@ namespace BelteNo.Win32API
             if (cmd == GW_HWNDNEXT)
             {
                 bool found = false;
-                foreach (IntPtr h in Windows.Children(GetParent(hwnd) == IntPtr.Zero ? Windows.Desktop : GetParent(hwnd)))
+                IntPtr parent = GetParent(hwnd);
+                foreach (IntPtr h in Windows.Children(parent == IntPtr.Zero ? Windows.Desktop : parent))
                 {
                     if (found)
                         return h;
