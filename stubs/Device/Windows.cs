@@ -3,7 +3,9 @@
 // message windows. The Today item's window (HKLM\Software\FEWidgets, NativeHandle) answers message
 // 1234 carrying a form's handle by taking that form in (from then on the form's parent is the Today
 // item's window) and sending 1234 to the form, as the Today item does. The Today item's window
-// belongs to the Today screen's process, whose id is its handle.
+// belongs to the Today screen's process, whose id is its handle. When the Today screen unloads the
+// item (HKLM\Software\Microsoft\Today\Items\FEWidgets, DLL made blank), its window goes away and
+// closes the forms it took in.
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
@@ -24,6 +26,7 @@ namespace BelteNo.Win32API
         static Dictionary<IntPtr, MessageWindow> messageWindows = new Dictionary<IntPtr, MessageWindow>();
         static Dictionary<IntPtr, IntPtr> takenIn = new Dictionary<IntPtr, IntPtr>();
         static int nextMessageWindow = 0x7E000000;
+        static RegistryWatch todayItemUnload;
 
         static readonly WindowProcCallback defaultProc = delegate(IntPtr h, uint m, uint w, uint l) { return 0; };
         static readonly IntPtr defaultProcPointer = Marshal.GetFunctionPointerForDelegate(defaultProc);
@@ -93,6 +96,8 @@ namespace BelteNo.Win32API
                 lock (procs)
                 {
                     takenIn[lParam] = hwnd;
+                    if (todayItemUnload == null)
+                        todayItemUnload = new RegistryWatch(@"HKEY_LOCAL_MACHINE\Software\Microsoft\Today\Items\FEWidgets", "DLL", TodayItemChanged);
                 }
                 return Send(lParam, TodayAttach, IntPtr.Zero, lParam);
             }
@@ -112,6 +117,24 @@ namespace BelteNo.Win32API
             if (proc != null)
                 return new IntPtr(proc(hwnd, (uint)msg, (uint)wParam.ToInt64(), (uint)lParam.ToInt64()));
             return IntPtr.Zero;
+        }
+
+        /// <summary>A blank DLL value unloads the Today item: the forms it took in are closed.</summary>
+        static void TodayItemChanged(object dll)
+        {
+            if ((dll as string) != "")
+                return;
+            List<IntPtr> forms;
+            lock (procs)
+            {
+                forms = new List<IntPtr>(takenIn.Keys);
+            }
+            foreach (IntPtr h in forms)
+            {
+                Form f = ControlOf(h) as Form;
+                if (f != null)
+                    f.BeginInvoke(new MethodInvoker(f.Close));
+            }
         }
 
         /// <summary>The Today item's window for a form it has taken in, else IntPtr.Zero.</summary>

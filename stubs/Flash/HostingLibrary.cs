@@ -8,6 +8,10 @@
 //   COMMAND ARGS    raised as FSCommand(COMMAND, ARGS), split at the first space, as the real
 //                   movie calls its host (ARGS may be empty)
 //   $NAME VALUE     sets the movie's own variable NAME to VALUE (VALUE may be empty)
+//   ON EVENT COMMAND ARGS
+//                   from then on, when the program calls RaiseEvent for EVENT (its arguments up
+//                   to the first tab), COMMAND ARGS is raised as an FSCommand on the UI thread
+//                   once that call has returned; a new LoadMovie forgets these handlers
 //   # text          a comment; blank lines are skipped too
 using System;
 using System.Collections.Generic;
@@ -58,6 +62,7 @@ namespace HostingLibrary
         Dictionary<string, string> variables = new Dictionary<string, string>();
         string quality = "high";
         Queue<string> script = new Queue<string>();
+        Dictionary<string, string> handlers = new Dictionary<string, string>();
 
         public event FSCommandEventHandler FSCommand;
 
@@ -102,6 +107,14 @@ namespace HostingLibrary
         public string CallFunction(string name, string args)
         {
             Record("CallFunction " + name + "(" + args + ")");
+            string handler = null;
+            lock (handlers)
+            {
+                if (name == "RaiseEvent")
+                    handlers.TryGetValue(args.Split('\t')[0], out handler);
+            }
+            if (handler != null && IsHandleCreated)
+                BeginInvoke(new MethodInvoker(delegate { Command(handler); }));
             return "";
         }
 
@@ -119,6 +132,10 @@ namespace HostingLibrary
             {
                 Console.Error.WriteLine("FLASH cannot play " + path + ": " + e.Message);
                 return;
+            }
+            lock (handlers)
+            {
+                handlers.Clear();
             }
             lock (script)
             {
@@ -157,15 +174,28 @@ namespace HostingLibrary
                     variables[name] = space < 0 ? "" : line.Substring(space + 1);
                 }
             }
-            else if (line != "" && !line.StartsWith("#"))
+            else if (line.StartsWith("ON "))
             {
-                int space = line.IndexOf(' ');
-                FSCommandEventHandler h = FSCommand;
-                if (h != null)
-                    h(this, new FSCommandEventArgs(space < 0 ? line : line.Substring(0, space), space < 0 ? "" : line.Substring(space + 1)));
+                string[] on = line.Split(new char[] { ' ' }, 3);
+                lock (handlers)
+                {
+                    if (on.Length == 3)
+                        handlers[on[1]] = on[2];
+                }
             }
+            else if (line != "" && !line.StartsWith("#"))
+                Command(line);
             if (!IsDisposed)
                 BeginInvoke(new MethodInvoker(PlayNext));
+        }
+
+        /// <summary>Raises "COMMAND ARGS" as an FSCommand, split at the first space.</summary>
+        void Command(string line)
+        {
+            int space = line.IndexOf(' ');
+            FSCommandEventHandler h = FSCommand;
+            if (h != null)
+                h(this, new FSCommandEventArgs(space < 0 ? line : line.Substring(0, space), space < 0 ? "" : line.Substring(space + 1)));
         }
 
         public Control GetControl()

@@ -370,13 +370,12 @@ namespace FEWidgets.Tests
         [Fact]
         public void SuspendReleasesTheMovieAndActivationReplaysPendingActions()
         {
-            using (Surface s = new Surface(Sets("ReloadOnDeactivate", "true", "SuspendTime", "100"), "", Recorder.List, Margin, "INIT_APP"))
+            using (Surface s = new Surface(Sets("ReloadOnDeactivate", "true", "SuspendTime", "100"), "", Recorder.List, Margin, "ON Closed CONT_DEACT", "INIT_APP"))
             {
                 Assert.True(Started(s));
                 s.Control.Suspend();
                 Assert.True(s.Called("CallFunction RaiseEvent(Closed\t\t@Suspend@)"));
                 Assert.Contains("Quality low", s.Calls);
-                s.Play("CONT_DEACT");
                 Assert.True(Wait.Until(() => s.Control.State == ControlState.Suspended));
                 Assert.Contains("LoadMovie file://" + Surface.AppPath + "\\idle.swf", s.Calls);
                 s.Form.Invoke((MethodInvoker)delegate

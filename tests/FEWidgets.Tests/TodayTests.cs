@@ -45,14 +45,7 @@ namespace FEWidgets.Tests
         {
             using (TodayRun run = new TodayRun(""))
             {
-                Directory.CreateDirectory(Path.Combine(run.AppPath, "install"));
-                using (ZipFile z = new ZipFile())
-                {
-                    z.AddEntry("widget_def.xml", "<Widget UniqueID=\"NEWS\" FriendlyName=\"News\" Version=\"1.0\" Icon=\"icon.jpg\" Widget=\"news.swf\" Width=\"200\" Height=\"80\" IconTop=\"0\" IconLeft=\"0\"/>");
-                    z.AddEntry("icon.jpg", "icon");
-                    z.AddEntry("news.swf", "INIT_WIDGET");
-                    z.Save(Path.Combine(run.AppPath, "install/news.zip"));
-                }
+                run.AddPackage();
                 run.Start();
                 Assert.True(run.Printed("FLASH CallFunction LoadWidgets("));
                 Assert.True(run.Printed("NEWS;200;80;0;0;"));
@@ -107,22 +100,20 @@ namespace FEWidgets.Tests
         }
 
         [Fact]
-        public void InstallWaitsWhileFEWidgetsTodayRuns()
+        public void InstallingUnloadsTheTodayItemAndLoadsItAgain()
         {
             using (TodayRun run = new TodayRun(""))
             {
                 run.Start();
                 Assert.True(run.Printed("FLASH CallFunction LayoutWidgets("));
+                Process surface = TodayRun.Programs(run.AppPath)[0];
+                run.AddPackage();
                 Process installer = TodayRun.Mono(run.AppPath, "WInstaller.exe -install");
                 try
                 {
-                    Thread.Sleep(3000);
-                    Assert.False(installer.HasExited);
-                    run.Stop();
-                    // WInstaller waits for every FEWidgets.exe and FEWidgetsToday.exe on this
-                    // machine, also those that another person runs.
-                    Wait.Until(delegate { return TodayRun.Programs(null).Count == 0; }, 100000);
-                    Assert.True(Wait.Until(delegate { return installer.HasExited; }, 10000), "Still running: " + string.Join(", ", TodayRun.Programs(null)));
+                    Assert.True(installer.WaitForExit(30000));
+                    Assert.True(surface.HasExited);
+                    Assert.True(run.Printed("NEWS;200;80;0;0;"));
                 }
                 finally
                 {
@@ -165,6 +156,19 @@ namespace FEWidgets.Tests
             // The main movie's place is fixed (\Trusted): other runs on this machine share it.
             Directory.CreateDirectory("/Trusted");
             File.WriteAllText("/Trusted/fwmainlite.swf", "$_root.FEWidgetsAPI.DownMargin 0\nINIT_APP\n");
+        }
+
+        /// <summary>Puts the package of a widget NEWS (200 x 80) into install\.</summary>
+        public void AddPackage()
+        {
+            Directory.CreateDirectory(Path.Combine(AppPath, "install"));
+            using (ZipFile z = new ZipFile())
+            {
+                z.AddEntry("widget_def.xml", "<Widget UniqueID=\"NEWS\" FriendlyName=\"News\" Version=\"1.0\" Icon=\"icon.jpg\" Widget=\"news.swf\" Width=\"200\" Height=\"80\" IconTop=\"0\" IconLeft=\"0\"/>");
+                z.AddEntry("icon.jpg", "icon");
+                z.AddEntry("news.swf", "INIT_WIDGET");
+                z.Save(Path.Combine(AppPath, "install/news.zip"));
+            }
         }
 
         /// <summary>Sets the device's power state from this process, as a person's tool does.</summary>
