@@ -11,7 +11,9 @@
 //   notification queues; HKCU\ControlPanel\Notifications\ShellOverrides, value Mode (0 On,
 //   1 Vibrate, 2 None): the default notification's sound type;
 // - the device has one LED, the vibrator (an unconfigurable cycle); each change prints a line;
-// - the wireless devices (phone, Bluetooth, Wi-Fi) keep their states here.
+// - the wireless devices (phone, Bluetooth, Wi-Fi) keep their states here;
+// - icons come from .ico files and from programs' icon resources, read here (the served
+//   AsmResolver.PE.Win32Resources 6.0.1 needs MonoMod.Backports for net48, which is not served).
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -558,19 +560,25 @@ namespace BelteNo.Win32API
 
         #region Icons and folders
         /// <summary>
-        /// Reads .ico files; other files have no icon here.
+        /// Reads a .ico file, or the index-th icon group of an .exe or .dll (a negative index names
+        /// the group's id), and gives one icon of each size asked for.
         /// </summary>
         public static int ExtractIconEx(string file, int index, IntPtr[] large, IntPtr[] small, uint icons)
         {
             string local = LocalPath(file);
-            if (index != 0 || !local.EndsWith(".ico", StringComparison.OrdinalIgnoreCase) || !File.Exists(local))
-                return 0;
             try
             {
+                byte[] ico = File.ReadAllBytes(local);
+                if (!local.EndsWith(".ico", StringComparison.OrdinalIgnoreCase))
+                    ico = GroupIcon(ico, index);
+                else if (index != 0)
+                    ico = null;
+                if (ico == null)
+                    return 0;
                 if (large != null && large.Length > 0)
-                    large[0] = IconHandle(local, 32);
+                    large[0] = IconHandle(ico, 32);
                 if (small != null && small.Length > 0)
-                    small[0] = IconHandle(local, 16);
+                    small[0] = IconHandle(ico, 16);
                 return 1;
             }
             catch
@@ -579,12 +587,78 @@ namespace BelteNo.Win32API
             }
         }
 
-        static IntPtr IconHandle(string file, int size)
+        static IntPtr IconHandle(byte[] ico, int size)
         {
-            using (FileStream fs = File.OpenRead(file))
-            using (Icon ico = new Icon(fs, size, size))
-            using (Bitmap b = new Bitmap(ico.ToBitmap(), size, size))
+            using (Icon icon = new Icon(new MemoryStream(ico), size, size))
+            using (Bitmap b = new Bitmap(icon.ToBitmap(), size, size))
                 return b.GetHicon();
+        }
+
+        /// <summary>
+        /// A program's icon group (RT_GROUP_ICON) with the images (RT_ICON) it names, laid out as a
+        /// .ico file; null when the program has no such group.
+        /// </summary>
+        static byte[] GroupIcon(byte[] pe, int index)
+        {
+            int nt = BitConverter.ToInt32(pe, 0x3C), opt = nt + 24, root = -1, delta = 0;
+            int rva = BitConverter.ToInt32(pe, opt + (BitConverter.ToUInt16(pe, opt) == 0x20B ? 128 : 112));
+            int first = opt + BitConverter.ToUInt16(pe, nt + 20);
+            for (int s = first; s < first + 40 * BitConverter.ToUInt16(pe, nt + 6); s += 40)
+            {
+                int va = BitConverter.ToInt32(pe, s + 12);
+                if (rva >= va && rva < va + BitConverter.ToInt32(pe, s + 8))
+                {
+                    delta = BitConverter.ToInt32(pe, s + 20) - va;
+                    root = rva + delta;
+                }
+            }
+            byte[] group = root < 0 ? null : Resource(pe, root, delta, 14, index < 0 ? -index : -1, index);
+            if (group == null)
+                return null;
+            int count = BitConverter.ToUInt16(group, 4), offset = 6 + 16 * count;
+            byte[][] images = new byte[count][];
+            MemoryStream ico = new MemoryStream();
+            ico.Write(group, 0, 6);
+            for (int i = 0; i < count; i++)
+            {
+                images[i] = Resource(pe, root, delta, 3, BitConverter.ToUInt16(group, 18 + 14 * i), 0);
+                ico.Write(group, 6 + 14 * i, 8);
+                ico.Write(BitConverter.GetBytes(images[i].Length), 0, 4);
+                ico.Write(BitConverter.GetBytes(offset), 0, 4);
+                offset += images[i].Length;
+            }
+            foreach (byte[] image in images)
+                ico.Write(image, 0, image.Length);
+            return ico.ToArray();
+        }
+
+        /// <summary>
+        /// The data of the resource of a type with the given id, or the n-th when id is negative, in
+        /// its first language; null when there is none.
+        /// </summary>
+        static byte[] Resource(byte[] pe, int root, int delta, int type, int id, int n)
+        {
+            int at = Entry(pe, root, 0, type, 0);
+            at = at < 0 ? at : Entry(pe, root, at, id, n);
+            at = at < 0 ? at : Entry(pe, root, at, -1, 0);
+            if (at < 0)
+                return null;
+            byte[] data = new byte[BitConverter.ToInt32(pe, root + at + 4)];
+            Array.Copy(pe, BitConverter.ToInt32(pe, root + at) + delta, data, 0, data.Length);
+            return data;
+        }
+
+        /// <summary>
+        /// Where the resource directory at dir sends its entry with the given id, or its n-th when id
+        /// is negative: an offset from the directory's root, or -1.
+        /// </summary>
+        static int Entry(byte[] pe, int root, int dir, int id, int n)
+        {
+            int count = BitConverter.ToUInt16(pe, root + dir + 12) + BitConverter.ToUInt16(pe, root + dir + 14);
+            for (int i = 0; i < count; i++)
+                if (id < 0 ? i == n : BitConverter.ToInt32(pe, root + dir + 16 + 8 * i) == id)
+                    return BitConverter.ToInt32(pe, root + dir + 20 + 8 * i) & 0x7FFFFFFF;
+            return -1;
         }
 
         public static bool DestroyIcon(IntPtr icon)

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
@@ -105,23 +106,35 @@ namespace FEWidgets.Tests
             using (FileStream f = File.Create(Path.Combine(dir, "app.ico")))
                 Icon.FromHandle(b.GetHicon()).Save(f);
             Jpeg(Path.Combine(dir, "john.jpg"), Filled(32, 32, Color.Red));
-            File.WriteAllText(Path.Combine(dir, "exe.lnk"), "26#\"\\Program Files\\Tool\\tool.exe\" -x");
+            // A program that carries the icon, and a shortcut to it.
+            File.WriteAllText(Path.Combine(dir, "hello.cs"), "class Hello { static void Main() { } }");
+            ProcessStartInfo mcs = new ProcessStartInfo("mcs", "-win32icon:app.ico -out:app.exe hello.cs");
+            mcs.UseShellExecute = false;
+            mcs.WorkingDirectory = dir;
+            using (Process p = Process.Start(mcs))
+                Assert.True(p.WaitForExit(60000) && p.ExitCode == 0);
+            File.WriteAllText(Path.Combine(dir, "exe.lnk"), "26#\"" + device + "app.exe\" -x");
             File.WriteAllText(Path.Combine(dir, "doc.lnk"), "22#\\My Documents\\notes.txt");
             File.WriteAllText(Path.Combine(dir, "pocketoutlook.xml"), "<PocketOutlook><Contact Oid='1' FileAs='Doe, John' MobileTelephoneNumber='555'"
                 + " Picture='" + Path.Combine(dir, "john.jpg") + "'/></PocketOutlook>");
             string ico = "EXTRACT_ICON " + device + "app.ico," + device;
             using (Surface s = ProviderRun.Run(ico + "big.jpg,_root.big,false,true", ico + "small.jpg,_root.small,false,false",
                     ico + "sized.jpg,_root.sized,false,true,20x10", "EXTRACT_ICON " + device + "exe.lnk," + device + "exe.jpg,_root.exe,false,true",
+                "EXTRACT_ICON " + device + "app.exe," + device + "app.jpg,_root.app,false,false",
+                "EXTRACT_ICON " + Surface.AppPath + "\\FEWidgets.exe," + device + "none.jpg,_root.none,false,true",
                 "EXTRACT_ICON " + device + "doc.lnk," + device + "doc.jpg,_root.doc,false,true",
                 "EXTRACT_ICON " + device + "game.mscr," + device + "game.jpg,_root.mscr,false,true",
                 "CONTACT_IMG 1," + device + "c1.jpg,_root.img,24,12,false"))
             {
                 Assert.True(s.Called(ProviderRun.Done));
-                Assert.Equal(new[] { "true", "true", "true", "exe", "lnk", "exe", "555|||true" }, Array.ConvertAll(
-                    new[] { "big", "small", "sized", "exe", "doc", "mscr", "img" }, v => ProviderRun.Variable(s, "_root." + v)));
+                Assert.Equal(new[] { "true", "true", "true", "true", "true", "exe", "lnk", "exe", "555|||true" }, Array.ConvertAll(
+                    new[] { "big", "small", "sized", "exe", "app", "none", "doc", "mscr", "img" }, v => ProviderRun.Variable(s, "_root." + v)));
                 Assert.Equal(new Size(32, 32), JpegSize(Path.Combine(dir, "big.jpg"), Color.Red));
                 Assert.Equal(new Size(16, 16), JpegSize(Path.Combine(dir, "small.jpg"), Color.Red));
                 Assert.Equal(new Size(20, 10), JpegSize(Path.Combine(dir, "sized.jpg"), Color.Red));
+                Assert.Equal(new Size(32, 32), JpegSize(Path.Combine(dir, "exe.jpg"), Color.Red));
+                Assert.Equal(new Size(16, 16), JpegSize(Path.Combine(dir, "app.jpg"), Color.Red));
+                Assert.False(File.Exists(Path.Combine(dir, "none.jpg")));
                 Assert.Equal(new Size(24, 12), JpegSize(Path.Combine(dir, "c1.jpg"), Color.Red));
             }
         }
