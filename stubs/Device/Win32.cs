@@ -661,9 +661,14 @@ namespace BelteNo.Win32API
             return -1;
         }
 
+        // Under Mono a handle from Bitmap.GetHicon is a libgdiplus image of its own, which
+        // Icon.FromHandle(...).Dispose() leaves alone; libgdiplus frees it.
+        [DllImport("gdiplus.dll")]
+        static extern int GdipDisposeImage(IntPtr image);
+
         public static bool DestroyIcon(IntPtr icon)
         {
-            return icon != IntPtr.Zero;
+            return icon != IntPtr.Zero && GdipDisposeImage(icon) == 0;
         }
 
         public static bool SHGetSpecialFolderPath(IntPtr owner, StringBuilder path, int folder, bool create)
