@@ -87,7 +87,7 @@ namespace FEWidgets.Tests
             {
                 w.Enabled = false;
                 if (a != null)
-                    a.Invoke(new MethodInvoker(a.Close));
+                    a.Invoke(new MethodInvoker(delegate { b.Close(); a.Close(); }));
                 ui.Join(10000);
                 if (native != null)
                     Registry.SetValue(key, "NativeHandle", native, RegistryValueKind.DWord);

@@ -176,6 +176,26 @@ namespace FEWidgets.Tests
             Flash.Invoke(new MethodInvoker(delegate { Flash.LoadMovie("file://" + file); }));
         }
 
+        /// <summary>
+        /// Runs a step on a dialog's thread, then takes the focus off its text field as a tap
+        /// elsewhere does, while the surface's thread waits: Mono's X11 driver keeps one caret for
+        /// all threads, and a repaint of the surface while a dialog takes its caret down can crash
+        /// the process.
+        /// </summary>
+        public void OnDialog(Form dialog, MethodInvoker step)
+        {
+            Form.Invoke(new MethodInvoker(delegate
+            {
+                dialog.Invoke(new MethodInvoker(delegate
+                {
+                    step();
+                    Button elsewhere = new Button();
+                    dialog.Controls.Add(elsewhere);
+                    elsewhere.Focus();
+                }));
+            }));
+        }
+
         public List<string> Calls
         {
             get

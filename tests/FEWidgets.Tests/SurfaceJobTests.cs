@@ -306,10 +306,12 @@ namespace FEWidgets.Tests
                 "TEXT_INPUT Your name,_root.t", "LIST_INPUT Colour,Red|r|Blue|b,_root.l,true"))
             {
                 Form f = Dialogs.WaitForForm("TextInput");
-                f.Invoke((MethodInvoker)delegate { f.Controls["TxtInput"].Text = "Ann"; f.Menu.MenuItems[0].PerformClick(); });
+                s.OnDialog(f, delegate { f.Controls["TxtInput"].Text = "Ann"; });
+                f.Invoke((MethodInvoker)delegate { f.Menu.MenuItems[0].PerformClick(); });
                 Assert.True(s.Called("SetVariable _root.t = Ann"));
                 f = Dialogs.WaitForForm("ListInput");
-                f.Invoke((MethodInvoker)delegate { ((ComboBox)f.Controls["List"]).SelectedIndex = 1; f.Menu.MenuItems[0].PerformClick(); });
+                s.OnDialog(f, delegate { ((ComboBox)f.Controls["List"]).SelectedIndex = 1; });
+                f.Invoke((MethodInvoker)delegate { f.Menu.MenuItems[0].PerformClick(); });
                 Assert.True(s.Called("SetVariable _root.l = b"));
             }
         }
