@@ -54,7 +54,11 @@ namespace FEWidgets.Tests
                 Assert.True(shown.WaitOne(10000));
                 // As in the Today screen: the Today item takes form a in, the watcher starts on it.
                 int item = Process.GetCurrentProcess().Id + 1;
-                Registry.SetValue(key, "NativeHandle", item, RegistryValueKind.DWord);
+                using (RegistryKey k = Registry.LocalMachine.CreateSubKey(@"Software\FEWidgets"))
+                {
+                    k.SetValue("NativeHandle", item, RegistryValueKind.DWord);
+                    k.Flush();
+                }
                 Microsoft.WindowsCE.Forms.Message m = Microsoft.WindowsCE.Forms.Message.Create(new IntPtr(item), 1234, IntPtr.Zero, a.Handle);
                 MessageWindow.SendMessage(ref m);
                 w.Initialize(a.Handle);

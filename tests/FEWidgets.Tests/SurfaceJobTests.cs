@@ -397,7 +397,7 @@ namespace FEWidgets.Tests
 
         static void Power(int on)
         {
-            Registry.SetValue(@"HKEY_LOCAL_MACHINE\System\State\Power", "On", on, RegistryValueKind.DWord);
+            TodayRun.SetPower(on);
             Thread.Sleep(600);
         }
 
