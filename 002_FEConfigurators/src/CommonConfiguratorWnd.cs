@@ -173,8 +173,8 @@ namespace FEConfigurators
                                             // attribute.
                                             if (value == "")
                                             {
-                                                config.MoveToAttribute("DefaultValue");
-                                                value = config.Value;
+                                                if (config.MoveToAttribute("DefaultValue"))
+                                                    value = config.Value;
                                             }
                                             // Any text other than "true", in any case, means
                                             // unchecked.
@@ -187,8 +187,8 @@ namespace FEConfigurators
                                             BelteNo.TxtKListItem temp2 = new BelteNo.TxtKListItem(this.WList, null, null, TxtEdit);
                                             if (value == "")
                                             {
-                                                config.MoveToAttribute("DefaultValue");
-                                                value = config.Value;
+                                                if (config.MoveToAttribute("DefaultValue"))
+                                                    value = config.Value;
                                             }
                                             // TextWidth is optional. A non-numeric value throws
                                             // and ends loading at this point.
@@ -203,8 +203,8 @@ namespace FEConfigurators
                                             BelteNo.TxtKListItem temp3 = new BelteNo.TxtKListItem(this.WList, null, null, TxtEdit);
                                             if (value == "")
                                             {
-                                                config.MoveToAttribute("DefaultValue");
-                                                value = config.Value;
+                                                if (config.MoveToAttribute("DefaultValue"))
+                                                    value = config.Value;
                                             }
                                             if (config.MoveToAttribute("TextWidth"))
                                                 temp3.TextWidth = int.Parse(config.Value);
@@ -212,6 +212,9 @@ namespace FEConfigurators
                                             temp3.TextValue = value;
                                             potentialItem = temp3;
                                             break;
+                                        default:
+                                            // An unknown type gets no row.
+                                            continue;
                                     }
                                     this.WList.AddItem(text, sc, potentialItem);
                                     // Row handlers read FileName and Key back from Value to know

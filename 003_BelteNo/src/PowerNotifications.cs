@@ -18,6 +18,7 @@ public class PowerNotifications
     #region initavisation
     private Thread m_th;
     private System.IntPtr hQueue;
+    private System.IntPtr hNotify;
 
 
 
@@ -30,12 +31,12 @@ public class PowerNotifications
         hQueue = Win32.CreateMsgQueue("PowerEventWaitQueue", mq);
 
         m_th.Start();
-        Win32.RequestPowerNotifications(hQueue, PowerEventType.SystemPowerState);
+        hNotify = Win32.RequestPowerNotifications(hQueue, PowerEventType.SystemPowerState);
     }
 
     /// <summary>
-    /// Aborts the wait thread. WaitThreadProc catches the abort so it ends quietly. Any other error
-    /// here is swallowed.
+    /// Aborts the wait thread, stops the notifications and closes the queue. WaitThreadProc catches
+    /// the abort so it ends quietly. Any other error here is swallowed.
     /// </summary>
     public void Dispose()
     {
@@ -45,6 +46,11 @@ public class PowerNotifications
             {
                 m_th.Abort();
                 m_th = null;
+            }
+            if (hNotify != System.IntPtr.Zero)
+            {
+                Win32.StopPowerNotifications(hNotify);
+                hNotify = System.IntPtr.Zero;
             }
             if (hQueue != System.IntPtr.Zero)
             {

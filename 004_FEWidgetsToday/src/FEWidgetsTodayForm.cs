@@ -138,7 +138,8 @@ namespace FEWidgetsToday
             }
             w.Enabled = true;
             // Subscribes the same handler to Activated, so the margin and watcher settings are
-            // applied again each time the control activates.
+            // applied again each time the control activates; removed first, so it runs once.
+            FEWControl.Activated -= new EventHandler(c_Initialized);
             FEWControl.Activated += new EventHandler(c_Initialized);
 
         }
@@ -225,9 +226,9 @@ namespace FEWidgetsToday
                         // also holds provider_def.xml.
                         if (File.Exists(TempPath + "\\widget_def.xml"))
                         {
-                            // The label shows the total before the current index, so the second of
-                            // three packages reads "3/2".
-                            Invoke(new ProgressReserDelegate(ProgressReset), files.Length + "/" + cfile);
+                            // The label shows the current index before the total, so the second of
+                            // three packages reads "2/3".
+                            Invoke(new ProgressReserDelegate(ProgressReset), cfile + "/" + files.Length);
                             if (!WidgetInstaller.InstallWidget(TempPath + "\\widget_def.xml", providers, widgets, new EventHandler(ProcessHandler)))
                             {
                                 FMessageBox.Show(WidgetInstaller.LastError);
@@ -236,7 +237,7 @@ namespace FEWidgetsToday
                         }
                         else if (File.Exists(TempPath + "\\provider_def.xml"))
                         {
-                            Invoke(new ProgressReserDelegate(ProgressReset), files.Length + "/" + cfile);
+                            Invoke(new ProgressReserDelegate(ProgressReset), cfile + "/" + files.Length);
                             if (!WidgetInstaller.InstallProvider(TempPath + "\\provider_def.xml", providers, new EventHandler(ProcessHandler)))
                             {
                                 FMessageBox.Show(WidgetInstaller.LastError);

@@ -384,13 +384,20 @@ namespace BelteNo.Win32API
             return NewHandle(new MsgQueue());
         }
 
-        public static bool RequestPowerNotifications(IntPtr queue, PowerEventType flags)
+        /// <summary>Registers the queue; the handle answered is the one StopPowerNotifications takes.</summary>
+        public static IntPtr RequestPowerNotifications(IntPtr queue, PowerEventType flags)
         {
             MsgQueue q = HandleObject(queue) as MsgQueue;
             if (q == null)
-                return false;
+                return IntPtr.Zero;
             Power.Register(q);
-            return true;
+            return NewHandle(q);
+        }
+
+        /// <summary>Unregisters the queue behind the handle and closes the handle.</summary>
+        public static bool StopPowerNotifications(IntPtr handle)
+        {
+            return CloseHanlde(handle);
         }
 
         public static bool ReadMsgQueue(IntPtr queue, byte[] buffer, int bufferSize, out int bytesRead, int timeout, out int flags)

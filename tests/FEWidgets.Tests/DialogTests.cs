@@ -192,7 +192,8 @@ namespace FEWidgets.Tests
                     Ui.On(f, delegate { f.Controls["TxtInput"].Text = "Ann"; });
                     Ui.Menu(f, button);
                 });
-                string value = Ui.Run(() => new ListInput().ShowInput("Colour", "Red|r|Blue|b", true), "ListInput", delegate (Form f)
+                // A last text without its value is left out.
+                string value = Ui.Run(() => new ListInput().ShowInput("Colour", "Red|r|Blue|b|Green", true), "ListInput", delegate (Form f)
                 {
                     Ui.On(f, delegate { ((ComboBox)f.Controls["List"]).SelectedIndex = 1; });
                     Ui.Menu(f, button);

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Drawing;
+using System.Windows.Forms;
 using BelteNo;
 using Xunit;
 
@@ -77,6 +78,49 @@ namespace FEWidgets.Tests
 
                 list.Layout = KListControl.KListLayout.Vertical;
                 Assert.Equal(new Rectangle(0, 40, 240, 40), option.Bounds);
+            }
+        }
+
+        static Bitmap Solid(Color c)
+        {
+            Bitmap b = new Bitmap(100, 40);
+            using (Graphics g = Graphics.FromImage(b))
+                g.Clear(c);
+            return b;
+        }
+
+        /// <summary>The row drawn at bounds that start 60 px in; the pixel at x, y.</summary>
+        static Color Drawn(KListControl.IKListItem row, int x, int y)
+        {
+            using (Bitmap canvas = new Bitmap(300, 40))
+            {
+                using (Graphics g = Graphics.FromImage(canvas))
+                    row.Render(g, new Rectangle(60, 0, 240, 40));
+                return canvas.GetPixel(x, y);
+            }
+        }
+
+        [Fact]
+        public void RowsDrawTheirBackgroundThenTheSharedSwitchOrOutlineAfterAnotherRowIsDisposed()
+        {
+            using (KListControl list = new KListControl())
+            using (Bitmap back = Solid(Color.Red), backSel = Solid(Color.Blue))
+            using (TextBox box = new TextBox())
+            using (Bitmap on = new Bitmap(ResourceExtractor.ExtractResource("on-switch.jpg", typeof(CheckedKListItem).Assembly)))
+            {
+                new CheckedKListItem(list, "Date", null, back, backSel).Dispose();
+                new TxtKListItem(list, "City", null, box).Dispose();
+                CheckedKListItem row = new CheckedKListItem(list, "Seconds", null, back, backSel);
+                row.Checked = true;
+                // The switch sits 5 px in from the row's right edge (300), over the background.
+                Assert.Equal(on.GetPixel(20, 10).ToArgb(), Drawn(row, 275, 20).ToArgb());
+                Assert.Equal(Color.Red.ToArgb(), Drawn(row, 70, 2).ToArgb());
+                row.Selected = true;
+                Assert.Equal(Color.Blue.ToArgb(), Drawn(row, 70, 2).ToArgb());
+
+                TxtKListItem edit = new TxtKListItem(list, "Refresh", null, box);
+                edit.Selected = true;
+                Assert.Equal(Color.Black.ToArgb(), Drawn(edit, 60, 0).ToArgb());
             }
         }
 

@@ -135,6 +135,10 @@ namespace FEWidgets.Tests
                 Assert.True(s.Called(ProviderRun.Event("SoundProfileChanged", "2")));
                 Registry.SetValue(Sound, "Mode", 0);
                 Assert.True(s.Called(ProviderRun.Event("SoundProfileChanged", "0")));
+                // Any other mode is Off.
+                Registry.SetValue(Sound, "Mode", 3);
+                s.Play("GET_SOUND_PROFILE _root.s4");
+                Assert.True(s.Called("SetVariable _root.s4 = Off"));
             }
         }
 

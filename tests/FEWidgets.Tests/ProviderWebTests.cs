@@ -159,6 +159,22 @@ namespace FEWidgets.Tests
         }
 
         [Fact]
+        public void WeatherDialogKeepsTheGivenUnitsAndASecureAddress()
+        {
+            string saved = Ui.Run(delegate
+            {
+                using (WeatherConfig config = new WeatherConfig())
+                {
+                    config.RssUrl = "HTTPS://feeds.example/weather.xml?w=1";
+                    config.UseCelcius = true;
+                    config.ShowDialog();
+                    return config.RssUrl + "|" + config.UseCelcius;
+                }
+            }, "WeatherConfig", f => Ui.On(f, ((Button)f.Controls["BtnSave"]).PerformClick));
+            Assert.Equal("HTTPS://feeds.example/weather.xml?w=1|True", saved);
+        }
+
+        [Fact]
         public void GetRssFeedAndGetUrlAnswerWithThePageOrNothing()
         {
             using (LocalServer server = new LocalServer("/news.xml", News, "/hello.txt", "hello there"))
@@ -179,9 +195,11 @@ namespace FEWidgets.Tests
             string declared = "<?xml version=\"1.0\"?><rss><channel><title>A</title><title>B</title>"
                 + "<item><title>T1</title><title>T2</title><description>D1</description><description>D2</description></item>"
                 + "<item><description>only &lt;b&gt;text</description></item></channel></rss>";
-            using (LocalServer server = new LocalServer("/a.xml", declared, "/bad.xml", "<rss><channel><title>A</title><item>"))
+            string plain = "<rss><channel><title>P</title><item><title>T</title><description>D</description></item></channel></rss>";
+            using (LocalServer server = new LocalServer("/a.xml", declared, "/bad.xml", "<rss><channel><title>A</title><item>", "/plain.xml", plain))
             {
                 Assert.Equal("A&T1&D1&only ", Navigator.GetRSS(server.Url + "a.xml"));
+                Assert.Equal("P&T&D", Navigator.GetRSS(server.Url + "plain.xml"));
                 Assert.Null(Navigator.GetRSS(server.Url + "bad.xml"));
                 Assert.Null(Navigator.GetRSS(server.Url + "none.xml"));
             }

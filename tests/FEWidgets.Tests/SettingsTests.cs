@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Threading;
 using System.Windows.Forms;
@@ -86,6 +87,29 @@ namespace FEWidgets.Tests
                     if (heightL != null)
                         k.SetValue("TodayHeightL", heightL);
                 }
+            }
+        }
+
+        [Fact]
+        public void TodaySizeIsStoredWhenTheProgramsKeyIsMissing()
+        {
+            Dictionary<string, object> saved = new Dictionary<string, object>();
+            using (RegistryKey k = Registry.LocalMachine.OpenSubKey(@"Software\FEWidgets"))
+                if (k != null)
+                    foreach (string name in k.GetValueNames())
+                        saved[name] = k.GetValue(name);
+            Registry.LocalMachine.DeleteSubKey(@"Software\FEWidgets", false);
+            try
+            {
+                using (new SettingsScreen("", "SET TODAY|70|0|true|false|true"))
+                    Assert.Equal(70, Registry.GetValue(@"HKEY_LOCAL_MACHINE\Software\FEWidgets", "TodayHeight", null));
+            }
+            finally
+            {
+                Registry.LocalMachine.DeleteSubKey(@"Software\FEWidgets", false);
+                using (RegistryKey k = Registry.LocalMachine.CreateSubKey(@"Software\FEWidgets"))
+                    foreach (KeyValuePair<string, object> v in saved)
+                        k.SetValue(v.Key, v.Value);
             }
         }
 

@@ -223,6 +223,10 @@ namespace FEWidgets.Tests
             {
                 using (Surface s = new Surface(Fp7, "", "<Providers/>", Margin, "INIT_APP", "LAUNCH " + dir.Replace('/', '\\') + "\\run.sh"))
                     Assert.True(Wait.Until(() => File.Exists(dir + "/ran")));
+                // No parameters at all start it the same way.
+                File.Delete(dir + "/ran");
+                ProcessStarter.Execute(dir.Replace('/', '\\') + "\\run.sh", null);
+                Assert.True(Wait.Until(() => File.Exists(dir + "/ran")));
             }
             finally
             {
@@ -416,10 +420,12 @@ namespace FEWidgets.Tests
                     Assert.True(Started(s));
                     Assert.Contains("CallFunction RaiseEvent(Activated\t)", s.Calls);
                     Assert.Equal("Quality high", s.Calls.Last(c => c.StartsWith("Quality")));
+                    // Without a reload the widgets get PowerOn right away.
+                    Assert.True(s.Called("CallFunction RaiseEvent(PowerOn\t)"));
                     MainConfigProvider.SetConfig("SuspendOnPowerOff", "false");
                     Power(0);
                     Power(1);
-                    Assert.True(s.Called("CallFunction RaiseEvent(PowerOn\t)"));
+                    Assert.True(Wait.Until(() => s.Calls.Count(c => c == "CallFunction RaiseEvent(PowerOn\t)") == 2));
                     Assert.Equal(ControlState.Activated, s.Control.State);
                 }
                 finally

@@ -1,3 +1,4 @@
+using System;
 using System.Globalization;
 using System.Linq;
 using System.Threading;
@@ -85,7 +86,7 @@ namespace FEWidgets.Tests
                 Assert.True(Wait.Until(() => s.Calls.Count(c => c == reload) == 2));
                 Assert.True(Started(s));
 
-                s.Control.Suspend(); // a suspend after the first one waits a fixed 4 s
+                s.Control.Suspend(); // a suspend after the first one waits SuspendTime again
                 Assert.True(Wait.Until(() => s.Calls.Count(c => c == closed) == 2, 15000));
                 s.Play("CONT_DEACT");
                 Assert.True(Wait.Until(() => s.Control.State == ControlState.Suspended));
@@ -97,6 +98,22 @@ namespace FEWidgets.Tests
                 });
                 Assert.True(Wait.Until(() => s.Calls.Count(c => c == closed) == 3, 15000));
                 Assert.Equal(3, s.Calls.Count(c => c == reload));
+            }
+        }
+
+        [Fact]
+        public void AMainCommandThatThrowsLeavesTheQueueRunningTheNext()
+        {
+            ManualResetEvent ran = new ManualResetEvent(false);
+            MainCommandQueue.QueueCommand(delegate { throw new InvalidOperationException("bad command"); }, null);
+            MainCommandQueue.QueueCommand(delegate { ran.Set(); }, null);
+            try
+            {
+                Assert.True(ran.WaitOne(5000));
+            }
+            finally
+            {
+                MainCommandQueue.Dispose();
             }
         }
     }

@@ -2,8 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Threading;
+using System.Windows.Forms;
 using Ionic.Zip;
 using Microsoft.Win32;
 using Xunit;
@@ -24,6 +26,26 @@ namespace FEWidgets.Tests
             main.Start();
             Assert.True(Dialogs.Shown("To run FEWidgets Lite as a Standalone application run FEWidgets.exe"));
             Assert.True(main.Join(10000));
+        }
+
+        [Fact]
+        public void EachActivationAppliesTheMarginAndWatcherSettingsOnce()
+        {
+            Registry.LocalMachine.CreateSubKey(@"Software\FEWidgets").Close();
+            using (Surface s = new Surface(SurfaceJobTests.Sets("BatterySaving", "true"), "", "<Providers/>", SurfaceJobTests.Margin, "INIT_APP"))
+            {
+                Assert.True(SurfaceJobTests.Started(s));
+                FEWidgetsToday.FEWidgetsTodayForm form = new FEWidgetsToday.FEWidgetsTodayForm(IntPtr.Zero);
+                form.FEWControl = s.Control;
+                MethodInfo applied = typeof(FEWidgetsToday.FEWidgetsTodayForm).GetMethod("c_Initialized", BindingFlags.NonPublic | BindingFlags.Instance);
+                // As the control raises Initialized, then Activated twice.
+                for (int i = 0; i < 3; i++)
+                    s.Form.Invoke((MethodInvoker)delegate { applied.Invoke(form, new object[] { s.Control, EventArgs.Empty }); });
+                Delegate activated = (Delegate)typeof(BelteNo.FEWidgetsControl).GetField("Activated", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(s.Control);
+                Assert.Single(activated.GetInvocationList());
+                form.FEWControl = null;
+                form.Dispose();
+            }
         }
 
         [Fact]

@@ -61,8 +61,8 @@ namespace FECommandProvider
         /// count, including ones never called; the GUID identifies the interface when it is
         /// queried.
         /// </summary>
-        IntPtr GetPixelFormatID();
         IntPtr GetSize(out Size size);
+        IntPtr GetPixelFormatID();
         IntPtr LockBits(Rectangle rect, uint flags, PixelFormatID pixelFormat, IntPtr lockedBitmapData);
         IntPtr UnlockBits(IntPtr lockedBitmapData);
         int GetPalete();

@@ -355,6 +355,7 @@ namespace FECommandProvider
 
               #region extarct image ok
               System.Drawing.Bitmap orig = new System.Drawing.Bitmap(img);
+              img.Dispose();
               if (orig.Width != width || orig.Height != height)
               {
                   System.Drawing.Bitmap newImage = null;
@@ -501,6 +502,7 @@ namespace FECommandProvider
                       // si es un link, chequemos si lo que apunta no es un exe
                       System.IO.StreamReader sr = System.IO.File.OpenText(cmds[0]);
                       string[] values = sr.ReadToEnd().Split('#');
+                      sr.Close();
                       if (values[1][0] == '"')
                           cmds[0] = values[1].Substring(1, (values[1].IndexOf('"', 1) - 1));
                       else if (values[1].IndexOf("?outres.dll,")!=-1)
@@ -511,7 +513,6 @@ namespace FECommandProvider
                       else if (values[1].IndexOf(' ') != -1)
                           cmds[0] = values[1].Substring(0, values[1].IndexOf(' '));
                       else cmds[0] = values[1];
-                      sr.Close();
                       if (!cmds[0].EndsWith(".exe") && normalImageSize == 0)
                       {
                           _Container.SetVariable(cmds[2], "lnk");
@@ -632,6 +633,9 @@ namespace FECommandProvider
                       break;
                   case 2:
                       _Container.SetVariable(arguments, "None");
+                      break;
+                  default:
+                      _Container.SetVariable(arguments, "Off");
                       break;
               }
               break;

@@ -40,6 +40,11 @@ namespace FECommandProvider
                 FMessageBox.Show(ex.Message);
                 return null;
             }
+            finally
+            {
+                if (webResponse != null)
+                    webResponse.Close();
+            }
         }
 
         /// <summary>
@@ -61,9 +66,10 @@ namespace FECommandProvider
                 {
                     return null;
                 }
-                // Drops everything through the first '>', such as a leading XML declaration; with
-                // no '>' IndexOf gives -1 and the whole text is kept.
-                content = content.Substring(content.IndexOf(">") + 1);
+                // A leading XML declaration is dropped, through its '>'; a feed that starts with
+                // its root element is kept whole.
+                if (content.TrimStart().StartsWith("<?"))
+                    content = content.Substring(content.IndexOf(">") + 1);
                 textReader = new XmlTextReader(new StringReader(content));
                 textReader.XmlResolver = null;
                 // Whitespace-only nodes between elements are skipped.

@@ -133,37 +133,42 @@ namespace FECommandProvider
 
         private void TaskItems_ListChanged(object sender, ListChangedEventArgs e)
         {
-            if (l != null)
+            // Copied first, so a last unsubscribe on another thread can't null it after the check.
+            OutlookFolderChangedEventHandler handler = l;
+            if (handler != null)
             {
                 OutlookFolderChangedEventArgs oa = new OutlookFolderChangedEventArgs(OutlookFolder.Tasks, e);
-                l(this, oa);
+                handler(this, oa);
             }
 
         }
         private void AppointmentsItems_ListChanged(object sender, ListChangedEventArgs e)
         {
-            if (l != null)
+            OutlookFolderChangedEventHandler handler = l;
+            if (handler != null)
             {
                 OutlookFolderChangedEventArgs oa = new OutlookFolderChangedEventArgs(OutlookFolder.Appointments, e);
-                l(this, oa);
+                handler(this, oa);
             }
             
         }
         private void ContactItems_ListChanged(object sender, ListChangedEventArgs e)
         {
-            if (l != null)
+            OutlookFolderChangedEventHandler handler = l;
+            if (handler != null)
             {
                 OutlookFolderChangedEventArgs oa = new OutlookFolderChangedEventArgs(OutlookFolder.Contacts, e);
-                l(this, oa);
+                handler(this, oa);
             }
         }
         private void UpdateAppointments(object o)
         {
-            if (l != null)
+            OutlookFolderChangedEventHandler handler = l;
+            if (handler != null)
             {
                 // Null list args mark a timed refresh rather than a change to a specific item.
                 OutlookFolderChangedEventArgs oa = new OutlookFolderChangedEventArgs(OutlookFolder.Appointments, null);
-                l(this, oa);
+                handler(this, oa);
             }
         }
         //Return a string with the incomplete tasks matching the filter
@@ -193,6 +198,7 @@ namespace FECommandProvider
                 // "|Subject|Start|Due", so two tasks produce six fields.
                 if (items.Count == 0)
                 {
+                    items.Dispose();
                     return "|";
                 }
 
@@ -235,6 +241,7 @@ namespace FECommandProvider
                 AppointmentCollection items = _session.Appointments.Items.Restrict(q);
                 if (items.Count == 0)
                 {
+                    items.Dispose();
                     return "|";
                 }
                 items.Sort("Start", false);
@@ -251,12 +258,25 @@ namespace FECommandProvider
             return s;
         }
 
+        /// <summary>
+        /// Detaches the handlers still on the shared session's lists and releases the session
+        /// once; a second call does nothing.
+        /// </summary>
         public void Dispose()
         {
             if (_session != null)
+            {
+                _session.Appointments.Items.ListChanged -= AppointmetHandler;
+                _session.Tasks.Items.ListChanged -= TaskHandler;
+                _session.Contacts.Items.ListChanged -= ContactHandler;
                 SharedOutlookSession.Release();
+                _session = null;
+            }
             if (_folderMonitor != null)
+            {
                 _folderMonitor.Dispose();
+                _folderMonitor = null;
+            }
         }
     
     }

@@ -152,12 +152,13 @@ namespace FECommandProvider
         }
 
         /// <summary>
-        /// The text box is filled from RssUrl on Load, so RssUrl has to be assigned before the form
-        /// is shown.
+        /// The text box and the units are filled from RssUrl and UseCelcius on Load, so they have
+        /// to be assigned before the form is shown.
         /// </summary>
         private void RegionInfoSelect_Load(object sender, EventArgs e)
         {
             TxtUrl.Text = RssUrl;
+            RDC.Checked = UseCelcius;
         }
 
         private void BtnSave_Click(object sender, EventArgs e)
@@ -168,14 +169,13 @@ namespace FECommandProvider
                 FMessageBox.Show("You must enter a valid RSS Url");
                 return;
             }
-            if(!TxtUrl.Text.StartsWith("http:"))
+            if(!TxtUrl.Text.ToLower().StartsWith("http:") && !TxtUrl.Text.ToLower().StartsWith("https:"))
             {
                 TxtUrl.Text = "http://" + TxtUrl.Text;
             }
 
             RssUrl = TxtUrl.Text;
-            // Units come from the Celsius button alone. Fahrenheit is checked at design time, so
-            // this stays false unless the user picks Celsius.
+            // Units come from the Celsius button alone, which Load set from UseCelcius.
             UseCelcius = RDC.Checked;
 
             this.Close();

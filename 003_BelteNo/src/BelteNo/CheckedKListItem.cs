@@ -73,26 +73,12 @@ namespace BelteNo
             
         }
         /// <summary>
-        /// Disposes the shared static bitmaps, so every other row stops drawing its switch after
-        /// any one row is disposed, and the static constructor does not reload them.
+        /// Releases this row's own resources; the shared static bitmaps and pen stay for the other
+        /// rows.
         /// </summary>
         public virtual void Dispose()
         {
-            if (OnBmp != null)
-            {
-                OnBmp.Dispose();
-                OnBmp = null;
-            }
-            if (OffBmp != null)
-            {
-                OffBmp.Dispose();
-                OffBmp = null;
-            }
-            if (BlackPen != null)
-            {
-                BlackPen.Dispose();
-                BlackPen = null;
-            }    
+            m_stringFormat.Dispose();
             
             m_parent = null;
         }
@@ -196,43 +182,22 @@ namespace BelteNo
             {
                 g.FillRectangle(b, bounds);
             }
-            if (OnBmp != null)
-            {
-                ImageAttributes ia = new ImageAttributes();
-                // Pure magenta (255,0,255) in the switch images is drawn as transparent.
-                ia.SetColorKey(Color.FromArgb(255, 0, 255), Color.FromArgb(255, 0, 255));
-
-                if (_Checked)
-                {
-                    // Right-aligned 5 px from the edge and centred vertically; for bounds height
-                    // 40 and a 20 px image, Y is Top + 10.
-                    Rectangle DestRect = new Rectangle(bounds.Width - OnBmp.Width - 5, bounds.Top +(bounds.Height-OnBmp.Height)/2, 
-                                                                                                                OnBmp.Width, OnBmp.Height);
-                    g.DrawImage(OnBmp, DestRect, 0, 0, OnBmp.Width, OnBmp.Height, GraphicsUnit.Pixel, ia);
-                }
-                else
-                {
-                    Rectangle DestRect = new Rectangle(bounds.Width - OffBmp.Width - 5, bounds.Top + (bounds.Height-OffBmp.Height)/2,
-                                                                                                                OffBmp.Width, OffBmp.Height);
-                    g.DrawImage(OffBmp, DestRect, 0, 0, OffBmp.Width, OffBmp.Height, GraphicsUnit.Pixel, ia);
-                }
-            }
             if (backImg !=null)
             {
                 if (m_selected == true)
                 {
-                    // Tiles the background image across the row. It is drawn after the switch, so
-                    // an opaque background covers it.
-                    for (int i = bounds.Left ; i < bounds.Right; i += backImg.Width)
+                    // Tiles the background image across the row. It is drawn before the switch, so
+                    // an opaque background does not cover it.
+                    for (int i = bounds.Left ; i < bounds.Right; i += backImgSel.Width)
                     {
-                        g.DrawImage(backImg, i, bounds.Top);
+                        g.DrawImage(backImgSel, i, bounds.Top);
                     }
                 }
                 else
                 {
-                    for (int i = bounds.Left; i < bounds.Right; i += backImgSel.Width)
+                    for (int i = bounds.Left; i < bounds.Right; i += backImg.Width)
                     {
-                        g.DrawImage(backImgSel, i, bounds.Top);
+                        g.DrawImage(backImg, i, bounds.Top);
                     }
                 }
             }else if (m_selected == true)
@@ -244,14 +209,36 @@ namespace BelteNo
                 rtSel.Height -= 1;
                 g.DrawRectangle(BlackPen, rtSel);
             }
+            if (OnBmp != null)
+            {
+                ImageAttributes ia = new ImageAttributes();
+                // Pure magenta (255,0,255) in the switch images is drawn as transparent.
+                ia.SetColorKey(Color.FromArgb(255, 0, 255), Color.FromArgb(255, 0, 255));
+
+                if (_Checked)
+                {
+                    // Right-aligned 5 px from the edge and centred vertically; for bounds height
+                    // 40 and a 20 px image, Y is Top + 10.
+                    Rectangle DestRect = new Rectangle(bounds.Right - OnBmp.Width - 5, bounds.Top +(bounds.Height-OnBmp.Height)/2, 
+                                                                                                                OnBmp.Width, OnBmp.Height);
+                    g.DrawImage(OnBmp, DestRect, 0, 0, OnBmp.Width, OnBmp.Height, GraphicsUnit.Pixel, ia);
+                }
+                else
+                {
+                    Rectangle DestRect = new Rectangle(bounds.Right - OffBmp.Width - 5, bounds.Top + (bounds.Height-OffBmp.Height)/2,
+                                                                                                                OffBmp.Width, OffBmp.Height);
+                    g.DrawImage(OffBmp, DestRect, 0, 0, OffBmp.Width, OffBmp.Height, GraphicsUnit.Pixel, ia);
+                }
+                ia.Dispose();
+            }
 
             if (!String.IsNullOrEmpty(m_text))
             {
                 using (SolidBrush br = new SolidBrush(Parent.ForeColor))
                 {
-                    // Text width is cut by the switch width less 10. This uses OffBmp, so it needs
-                    // the shared bitmaps to still exist.
-                    Rectangle rtText = new Rectangle(bounds.X, bounds.Y, (bounds.Width - (OffBmp.Width - 10)), bounds.Height);
+                    // Text width is cut by the switch width plus 10, so the text stops short of the
+                    // switch.
+                    Rectangle rtText = new Rectangle(bounds.X, bounds.Y, (bounds.Width - (OffBmp.Width + 10)), bounds.Height);
                     rtText.Offset(1, 1);
                     rtText.Width = rtText.Width - 2;
                     rtText.Height = rtText.Height - 2;

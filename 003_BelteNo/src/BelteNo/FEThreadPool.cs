@@ -167,7 +167,15 @@ namespace BelteNo
 
                     while (w != null)
                     {
-                        w.Callback(w.Param);
+                        // A command that throws is logged and the worker goes on with the next.
+                        try
+                        {
+                            w.Callback(w.Param);
+                        }
+                        catch (Exception e)
+                        {
+                            Log.Write("MainCommandQueue: " + e.Message);
+                        }
                         w = null;
                     }
                 }

@@ -232,8 +232,9 @@ namespace BelteNo
                 {
                     RisePowerOn = true;
                     // A false result also comes from power events without any suspend before them.
-                    // The PowerOn event is raised immediately in that case.
-                    if (!Activate())
+                    // The PowerOn event is raised immediately in that case, and whenever no reload
+                    // (and so no INIT_APP) follows.
+                    if (!Activate() || !ReloadOnDeactivate)
                     {
                         //it seems that pn also fires event when power is plugged
                         RisePowerOn = false;
@@ -795,13 +796,12 @@ namespace BelteNo
                     case "SAVE_CONFIG":
                         #region test
                         // The format is "a,b[,rest]". The rest may contain commas. "w,k,x,y" gives
-                        // a="w", b="k", value="x,y". The second comma is required, otherwise
-                        // IndexOf returns -1 and Substring throws.
+                        // a="w", b="k", value="x,y". Without the second comma b runs to the end.
                         parms = new string[3];
                         parms[0] = cmd.args.Substring(0, cmd.args.IndexOf(","));
-                        parms[1] = cmd.args.Substring(parms[0].Length + 1, cmd.args.IndexOf(",", parms[0].Length + 1) - (parms[0].Length + 1));
+                        int second = cmd.args.IndexOf(",", parms[0].Length + 1);
+                        parms[1] = cmd.args.Substring(parms[0].Length + 1, (second == -1 ? cmd.args.Length : second) - (parms[0].Length + 1));
                         // The lengths add up to args length minus one only when nothing follows b.
-                        // With the second comma required above, this branch does not normally run.
                         if (parms[1].Length + parms[0].Length == cmd.args.Length - 1) //lack a third parameter: save all
                             parms[2] = "";
                         else
@@ -970,9 +970,9 @@ namespace BelteNo
         #endregion
 
         /// <summary>
-        /// A rotation swaps the current layout and re-applies it. A pending save is cancelled,
-        /// since positions in the old layout were already applied to it. Changes to size alone only
-        /// resize the host.
+        /// A rotation swaps the current layout and re-applies it. A pending save is made at once,
+        /// so positions moved in the old layout reach the disk. Changes to size alone only resize
+        /// the host.
         /// </summary>
         protected override void OnResize(EventArgs e)
         {
@@ -996,7 +996,7 @@ namespace BelteNo
                 //apply
                 if (State == ControlState.Activated && Landscape != oldLandscape)
                 {
-                    saveTimer.Change(Timeout.Infinite, Timeout.Infinite);
+                    saveTimer.Change(0, Timeout.Infinite);
 
                     FlashControl.CallFunction("LayoutWidgets", CurrentLayout.GenerateApply());
 
@@ -1242,13 +1242,12 @@ namespace BelteNo
                 if (State == ControlState.Activated)
                 {
                     Log.Write("Deactivate Timer");
-                    // The first timer fires after SuspendTime, taken from settings.xml with a
-                    // default of 10000 ms. Re-arming an existing timer uses a fixed 4000 ms
-                    // instead.
+                    // The timer fires after SuspendTime, taken from settings.xml with a default of
+                    // 10000 ms, each time it is armed.
                     if (deactTimer == null)
                         deactTimer = new System.Threading.Timer(DoSuspend, null, SuspendTime, Timeout.Infinite);
                     else
-                        deactTimer.Change(4000, Timeout.Infinite);
+                        deactTimer.Change(SuspendTime, Timeout.Infinite);
                     State = ControlState.SuspendTimeout;
                 }
                 else if (State == ControlState.ActivatePending)
@@ -1431,7 +1430,15 @@ namespace BelteNo
                     FSCommandsContainer.RaiseEvent("Activated", "");
                 FlashControl.Quality = oldQuality;
                 oldQuality = null;
-                State = ControlState.Activated;
+                // As in INIT_APP, a Suspend that came meanwhile (SuspendPending) runs now.
+                bool doSuspend = false;
+                lock (StateLock)
+                {
+                    doSuspend = State == ControlState.SuspendPending;
+                    State = ControlState.Activated;
+                }
+                if (doSuspend)
+                    Suspend();
             }
             return true;
         }

@@ -160,7 +160,8 @@ namespace BelteNo
             if (this.WList.SelectedItem != null)
             {
                 // In file mode a selected folder is ignored by OK; folders are entered by tapping.
-                if (OnlyDirs || !(WList.SelectedItem is FolderKListItem))
+                // In folder mode the parent entry "..." is ignored the same way.
+                if ((OnlyDirs && (string)WList.SelectedItem.Value != "...") || !(WList.SelectedItem is FolderKListItem))
                 {
                     this.SelectedFile = (string)WList.SelectedItem.Value;
                     this.Close();
@@ -187,6 +188,10 @@ namespace BelteNo
                 back = null;
                 backSel.Dispose();
                 backSel = null;
+                fback.Dispose();
+                fback = null;
+                fbackSel.Dispose();
+                fbackSel = null;
             }
             base.Dispose(disposing);
         }

@@ -103,9 +103,9 @@ namespace BelteNo
         }
 
         /// <summary>
-        /// With hasValues, options lists text and value pairs such as "Red|r|Blue|b"; an odd number
-        /// of parts makes the last pair read past the array. Without it, each part is both text and
-        /// value. Returns the value of the selected item, or an empty string.
+        /// With hasValues, options lists text and value pairs such as "Red|r|Blue|b"; a last part
+        /// without its value is left out. Without it, each part is both text and value. Returns the
+        /// value of the selected item, or an empty string.
         /// </summary>
         public string ShowInput(string title, string options, bool hasValues)
         {
@@ -116,7 +116,7 @@ namespace BelteNo
 
             if (hasValues)
             {
-                for (int k = 0; k < strs.Length; k += 2)
+                for (int k = 0; k + 1 < strs.Length; k += 2)
                 {
                     ListItem li = new ListItem();
                     li.Text = strs[k];

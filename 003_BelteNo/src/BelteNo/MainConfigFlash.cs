@@ -211,9 +211,8 @@ namespace BelteNo
                         //Today plugin size change
                         if (commandArgs[3] == "true")
                         {
-                            // The key is opened writable without a null check, so SET fails if
-                            // Software\FEWidgets does not already exist.
-                            Microsoft.Win32.RegistryKey rk = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("Software\\FEWidgets", true);
+                            // The key is created when Software\FEWidgets does not exist yet.
+                            Microsoft.Win32.RegistryKey rk = Microsoft.Win32.Registry.LocalMachine.CreateSubKey("Software\\FEWidgets");
                             rk.SetValue("TodayHeight", int.Parse(commandArgs[1]));
                             if (commandArgs[4] == "true")
                                 rk.SetValue("TodayHeightL", int.Parse(commandArgs[2]));
@@ -223,7 +222,7 @@ namespace BelteNo
                         }
                         else
                         {
-                            Microsoft.Win32.RegistryKey rk = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("Software\\FEWidgets", true);
+                            Microsoft.Win32.RegistryKey rk = Microsoft.Win32.Registry.LocalMachine.CreateSubKey("Software\\FEWidgets");
                             // Turning the panel size off stores 0 in both values, and GET reads 0
                             // as "no height defined".
                             rk.SetValue("TodayHeight", 0);
@@ -286,9 +285,9 @@ namespace BelteNo
             {
                 components.Dispose();
             }
-            // FlashPlayer is not held in components, so it is released here separately, even when
-            // disposing is false. It is then set to null so that a second Dispose call skips it.
-            if (FlashPlayer != null)
+            // FlashPlayer is not held in components, so it is released here separately, only when
+            // disposing. It is then set to null so that a second Dispose call skips it.
+            if (disposing && FlashPlayer != null)
             {
                 FlashPlayer.Dispose();
                 FlashPlayer = null;

@@ -67,6 +67,7 @@ namespace BelteNo
 
         public void Dispose()
         {
+            myTimer.Dispose();
         }
         public Vibrator()
         {

@@ -43,6 +43,9 @@ namespace BelteNo
 
         public static void Execute(string filename, string param)
         {
+            // A null param passes no parameters, as an empty one does.
+            if (param == null)
+                param = "";
             // Buffers are UTF-16 plus a two-byte terminator; "a.exe" needs 5*2+2 = 12 bytes.
             IntPtr pfilename = Marshal.AllocHGlobal((filename.Length) * 2 + 2);
             IntPtr pparam = Marshal.AllocHGlobal((param.Length) * 2 + 2);

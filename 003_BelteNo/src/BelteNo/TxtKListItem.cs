@@ -73,19 +73,12 @@ namespace BelteNo
             
         }
         /// <summary>
-        /// Disposes the shared TextBox and pen and clears SelectedControl, which affects every
-        /// item, not just this one.
+        /// Releases this item's own resources; the shared TextBox and pen stay for the other items.
+        /// Clears SelectedControl, which affects every item, not just this one.
         /// </summary>
         public virtual void Dispose()
         {
-            if (_TxtBox != null)
-            {
-                _TxtBox.Dispose();
-                _TxtBox = null;
-            }
-            if (BlackPen != null)
-                BlackPen.Dispose();
-            BlackPen = null;
+            m_stringFormat.Dispose();
 
             SelectedControl = null;
             m_parent = null;

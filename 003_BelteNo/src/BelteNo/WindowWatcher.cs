@@ -99,9 +99,14 @@ namespace BelteNo
             {
 
                 // Disabling only raises the stop flag. Enabled stays true until the thread wakes,
-                // up to Interval ms later, so enabling again before then is ignored.
+                // up to Interval ms later; enabling again before then lowers the flag, so the
+                // thread goes on.
                 if (value == m_enabled)
+                {
+                    if (value)
+                        m_stopThread = false;
                     return;
+                }
                 if (value)
                 {
                     m_enabled = true;

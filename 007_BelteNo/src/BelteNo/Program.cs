@@ -179,6 +179,7 @@ namespace BelteNo
             //Check if the application is still running.
             int tm = Environment.TickCount;
             bool running=false;
+            bool timedOut=false;
             do
             {
                 running = isExeRunning(exeNames);
@@ -186,14 +187,16 @@ namespace BelteNo
                 {
                     FMessageBox.Show("Could not close FEWidgets.exe.");
                     Application.Exit();
-                    // On timeout this returns before DoAction runs and before the DLL value is
-                    // restored.
-                    return;
+                    // On timeout DoAction and the open are skipped, but the DLL value is still
+                    // restored below.
+                    timedOut = true;
+                    break;
                 }
                 System.Threading.Thread.Sleep(1000);
             } while (running);
             // The action's bool result is ignored here.
-            DoAction();
+            if (!timedOut)
+                DoAction();
             l = Registry.LocalMachine.OpenSubKey("Software\\Microsoft\\Today\\Items\\FEWidgets", true);
             if (l != null)
             {
@@ -212,7 +215,7 @@ namespace BelteNo
                 msg.LParam = IntPtr.Zero;
                 MessageWindow.SendMessage(ref msg);
             }
-            if (open)
+            if (open && !timedOut)
             {
                 ProcessStarter.CreateProcess(ConfigProvider.AppPath + "\\FEWidgets.exe", "", null,false);
             }
