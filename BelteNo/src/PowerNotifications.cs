@@ -54,7 +54,7 @@ public class PowerNotifications
             }
             if (hQueue != System.IntPtr.Zero)
             {
-                Win32.CloseHanlde(hQueue);
+                Win32.CloseHandle(hQueue);
                 hQueue = System.IntPtr.Zero;
             }
         }

@@ -353,21 +353,16 @@ namespace BelteNo.Win32API
             return true;
         }
 
+        /// <summary>A message queue's handle also takes the queue off the power notifications.</summary>
         public static bool CloseHandle(IntPtr handle)
-        {
-            lock (handles)
-            {
-                return handles.Remove(handle.ToInt32());
-            }
-        }
-
-        /// <summary>Closes a message queue; the name is the one the program calls.</summary>
-        public static bool CloseHanlde(IntPtr handle)
         {
             MsgQueue q = HandleObject(handle) as MsgQueue;
             if (q != null)
                 Power.Unregister(q);
-            return CloseHandle(handle);
+            lock (handles)
+            {
+                return handles.Remove(handle.ToInt32());
+            }
         }
 
         static int lastError = 0;
@@ -397,7 +392,7 @@ namespace BelteNo.Win32API
         /// <summary>Unregisters the queue behind the handle and closes the handle.</summary>
         public static bool StopPowerNotifications(IntPtr handle)
         {
-            return CloseHanlde(handle);
+            return CloseHandle(handle);
         }
 
         public static bool ReadMsgQueue(IntPtr queue, byte[] buffer, int bufferSize, out int bytesRead, int timeout, out int flags)

@@ -205,7 +205,7 @@ namespace BelteNo
             FlashHost.Name = "FlashHost";
             FlashHost.Size = new Size(204, 98);
             FlashHost.TabIndex = 1;
-            FlashHost.Text = "axShocFEWaveFlash1";
+            FlashHost.Text = "axShockwaveFlash1";
 
             AutoScaleDimensions = new SizeF(96F, 96F);
             AutoScaleMode = AutoScaleMode.Dpi;

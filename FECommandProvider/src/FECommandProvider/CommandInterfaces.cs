@@ -65,8 +65,8 @@ namespace FECommandProvider
         IntPtr GetPixelFormatID();
         IntPtr LockBits(Rectangle rect, uint flags, PixelFormatID pixelFormat, IntPtr lockedBitmapData);
         IntPtr UnlockBits(IntPtr lockedBitmapData);
-        int GetPalete();
-        int SetPalete();
+        int GetPalette();
+        int SetPalette();
     }
 
     /// <summary>
