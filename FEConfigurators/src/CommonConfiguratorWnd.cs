@@ -99,7 +99,7 @@ namespace FEConfigurators
             this.Menu = this.mainMenu1;
             this.Name = "CommonConfiguratorWnd";
             this.Text = "Shortcut Widget Config";
-            this.Load += new System.EventHandler(this.SHConfiguratorWnd_Load);
+            this.Load += new System.EventHandler(this.CommonConfiguratorWnd_Load);
             this.ResumeLayout(false);
 
         }
@@ -119,7 +119,7 @@ namespace FEConfigurators
         /// Builds the list from simple_config.xml. Each installed widget gets a header row followed
         /// by one row per Config element.
         /// </summary>
-        private void SHConfiguratorWnd_Load(object sender, System.EventArgs e)
+        private void CommonConfiguratorWnd_Load(object sender, System.EventArgs e)
         {
             WList.Layout = KListControl.KListLayout.Float;
             Dictionary<string, WInfo> widgets = WidgetInstaller.GetWidgets();

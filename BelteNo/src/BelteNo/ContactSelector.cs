@@ -21,7 +21,7 @@ namespace BelteNo {
             InitializeComponent();
         }
 
-        private void WidgetSelector_Load(object sender, EventArgs e) {
+        private void ContactSelector_Load(object sender, EventArgs e) {
             // Expand the list to fit the form
             WList.Height = ClientSize.Height;
             WList.Width = Width;
@@ -54,7 +54,7 @@ namespace BelteNo {
             Close();
         }
 
-        private void menuItem1_Click(object sender, EventArgs e) {
+        private void MnuOK_Click(object sender, EventArgs e) {
             // With no row selected, OK still closes the form, and SelectedOID keeps whatever it
             // held before, null on a fresh form.
             if (WList.SelectedItem != null) {
@@ -110,7 +110,7 @@ namespace BelteNo {
             // MnuOK
             // 
             this.MnuOK.Text = "OK";
-            this.MnuOK.Click += new System.EventHandler(this.menuItem1_Click);
+            this.MnuOK.Click += new System.EventHandler(this.MnuOK_Click);
             // 
             // MnuCancel
             // 
@@ -140,7 +140,7 @@ namespace BelteNo {
             this.Name = "ContactSelector";
             this.Text = "Select File";
             this.TopMost = true;
-            this.Load += new System.EventHandler(this.WidgetSelector_Load);
+            this.Load += new System.EventHandler(this.ContactSelector_Load);
             this.ResumeLayout(false);
 
         }

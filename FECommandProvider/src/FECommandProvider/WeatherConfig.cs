@@ -138,7 +138,7 @@ namespace FECommandProvider
             this.Menu = this.mainMenu1;
             this.Name = "WeatherConfig";
             this.Text = "Weather Configuration";
-            this.Load += new System.EventHandler(this.RegionInfoSelect_Load);
+            this.Load += new System.EventHandler(this.WeatherConfig_Load);
             this.ResumeLayout(false);
 
         }
@@ -155,7 +155,7 @@ namespace FECommandProvider
         /// The text box and the units are filled from RssUrl and UseCelcius on Load, so they have
         /// to be assigned before the form is shown.
         /// </summary>
-        private void RegionInfoSelect_Load(object sender, EventArgs e)
+        private void WeatherConfig_Load(object sender, EventArgs e)
         {
             TxtUrl.Text = RssUrl;
             RDC.Checked = UseCelcius;
