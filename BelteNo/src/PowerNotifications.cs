@@ -15,7 +15,7 @@ public class PowerNotifications
 
     #endregion
 
-    #region initavisation
+    #region initialisation
     private Thread m_th;
     private System.IntPtr hQueue;
     private System.IntPtr hNotify;

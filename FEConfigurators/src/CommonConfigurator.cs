@@ -11,10 +11,10 @@ namespace FEConfigurators
 	{
 		public void Open(string AppPath)
 		{
-			CommonConfiguratorWnd temp = new CommonConfiguratorWnd();
+			CommonConfiguratorWnd configuratorWnd = new CommonConfiguratorWnd();
 			// Blocks until the dialog closes. A modal form is not disposed by Close.
-			temp.ShowDialog();
-			temp.Dispose();
+			configuratorWnd.ShowDialog();
+			configuratorWnd.Dispose();
 		}
         public void Uninstalling(bool updating) { }
     }

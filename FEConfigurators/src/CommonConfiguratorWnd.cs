@@ -168,7 +168,7 @@ namespace FEConfigurators
                                     switch (config.Value)
                                     {
                                         case "Boolean":
-                                            BelteNo.CheckedKListItem temp = new BelteNo.CheckedKListItem(this.WList, null, null, null, null);
+                                            BelteNo.CheckedKListItem checkedItem = new BelteNo.CheckedKListItem(this.WList, null, null, null, null);
                                             // An empty stored value falls back to the DefaultValue
                                             // attribute.
                                             if (value == "")
@@ -178,13 +178,13 @@ namespace FEConfigurators
                                             }
                                             // Any text other than "true", in any case, means
                                             // unchecked.
-                                            temp.Checked = (value.ToLower() == "true");
+                                            checkedItem.Checked = (value.ToLower() == "true");
 
-                                            potentialItem = temp;
+                                            potentialItem = checkedItem;
                                             break;
 
                                         case "Number":
-                                            BelteNo.TxtKListItem temp2 = new BelteNo.TxtKListItem(this.WList, null, null, TxtEdit);
+                                            BelteNo.TxtKListItem numberItem = new BelteNo.TxtKListItem(this.WList, null, null, TxtEdit);
                                             if (value == "")
                                             {
                                                 if (config.MoveToAttribute("DefaultValue"))
@@ -193,24 +193,24 @@ namespace FEConfigurators
                                             // TextWidth is optional. A non-numeric value throws
                                             // and ends loading at this point.
                                             if (config.MoveToAttribute("TextWidth"))
-                                                temp2.TextWidth = int.Parse(config.Value);
+                                                numberItem.TextWidth = int.Parse(config.Value);
 
-                                            temp2.TextValue = value;
-                                            potentialItem = temp2;
+                                            numberItem.TextValue = value;
+                                            potentialItem = numberItem;
                                             break;
 
                                         case "String":
-                                            BelteNo.TxtKListItem temp3 = new BelteNo.TxtKListItem(this.WList, null, null, TxtEdit);
+                                            BelteNo.TxtKListItem stringItem = new BelteNo.TxtKListItem(this.WList, null, null, TxtEdit);
                                             if (value == "")
                                             {
                                                 if (config.MoveToAttribute("DefaultValue"))
                                                     value = config.Value;
                                             }
                                             if (config.MoveToAttribute("TextWidth"))
-                                                temp3.TextWidth = int.Parse(config.Value);
+                                                stringItem.TextWidth = int.Parse(config.Value);
 
-                                            temp3.TextValue = value;
-                                            potentialItem = temp3;
+                                            stringItem.TextValue = value;
+                                            potentialItem = stringItem;
                                             break;
                                         default:
                                             // An unknown type gets no row.

@@ -19,7 +19,7 @@ namespace FEWidgetsToday
         public WindowHook hook;
         private IntPtr hWndNative = IntPtr.Zero;
         public BelteNo.FEWidgetsControl FEWControl;
-        public WindowWatcher w = new WindowWatcher();
+        public WindowWatcher watcher = new WindowWatcher();
         private ProgressBar ImportProgress;
         private Label label1;
         private Label LblDone;
@@ -39,9 +39,9 @@ namespace FEWidgetsToday
         /// </summary>
         protected override void Dispose(bool disposing)
         {
-            if (w != null)
+            if (watcher != null)
             {
-                w.Enabled = false;
+                watcher.Enabled = false;
             }
 
             if (FEWControl != null)
@@ -133,10 +133,10 @@ namespace FEWidgetsToday
             // the widgets are never suspended.
             if (BelteNo.Config.MainConfigProvider.GetConfig("BatterySaving").ToLower() != "true")
             {
-                w.Enabled = false;
+                watcher.Enabled = false;
                 return;
             }
-            w.Enabled = true;
+            watcher.Enabled = true;
             // Subscribes the same handler to Activated, so the margin and watcher settings are
             // applied again each time the control activates; removed first, so it runs once.
             FEWControl.Activated -= new EventHandler(c_Initialized);
@@ -167,7 +167,7 @@ namespace FEWidgetsToday
 
         private delegate void FinishedDelegate();
         private delegate void ProgressDelegate();
-        private delegate void ProgressReserDelegate(string t);
+        private delegate void ProgressResetDelegate(string t);
 
         /// <summary>
         /// Runs on the worker thread, so every UI change goes through Invoke. Returns early,
@@ -228,7 +228,7 @@ namespace FEWidgetsToday
                         {
                             // The label shows the current index before the total, so the second of
                             // three packages reads "2/3".
-                            Invoke(new ProgressReserDelegate(ProgressReset), cfile + "/" + files.Length);
+                            Invoke(new ProgressResetDelegate(ProgressReset), cfile + "/" + files.Length);
                             if (!WidgetInstaller.InstallWidget(TempPath + "\\widget_def.xml", providers, widgets, new EventHandler(ProcessHandler)))
                             {
                                 FMessageBox.Show(WidgetInstaller.LastError);
@@ -237,7 +237,7 @@ namespace FEWidgetsToday
                         }
                         else if (File.Exists(TempPath + "\\provider_def.xml"))
                         {
-                            Invoke(new ProgressReserDelegate(ProgressReset), cfile + "/" + files.Length);
+                            Invoke(new ProgressResetDelegate(ProgressReset), cfile + "/" + files.Length);
                             if (!WidgetInstaller.InstallProvider(TempPath + "\\provider_def.xml", providers, new EventHandler(ProcessHandler)))
                             {
                                 FMessageBox.Show(WidgetInstaller.LastError);

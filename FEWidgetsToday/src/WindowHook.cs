@@ -41,24 +41,24 @@ namespace FEWidgetsToday
             else if (msg == 2)
             {
                 //window closed, stop watching it
-                if (form.w != null)
+                if (form.watcher != null)
                 {
-                    form.w.Enabled = false;
-                    form.w = null;
+                    form.watcher.Enabled = false;
+                    form.watcher = null;
                 }
             }
             else if (msg == 1234)
             {
-                if (!form.w.Initialized)
+                if (!form.watcher.Initialized)
                 {
                     //call event on first initialize message
                     if (Attached != null)
                         Attached(this, EventArgs.Empty);
 
-                    form.w.Initialize(form.Handle);
-                    form.w.WindowChanged += new WindowChangedHandler(w_WindowChanged);
-                    form.w.Enabled = true;
-                    form.w.Interval = 200;
+                    form.watcher.Initialize(form.Handle);
+                    form.watcher.WindowChanged += new WindowChangedHandler(watcher_WindowChanged);
+                    form.watcher.Enabled = true;
+                    form.watcher.Interval = 200;
                 }
                 return 1;
             }
@@ -73,7 +73,7 @@ namespace FEWidgetsToday
         /// Only a change of process raises events; switching windows inside this process does
         /// nothing.
         /// </summary>
-        public void w_WindowChanged(bool processChanged, bool inMyProcess)
+        public void watcher_WindowChanged(bool processChanged, bool inMyProcess)
         {
 
             if (processChanged)

@@ -58,17 +58,17 @@ namespace BelteNo
         }
 
         /// <summary>
-        /// Returns only when Pending equals amm exactly; passing 0 waits until every queued item is
-        /// done. If the count skips past amm this never returns.
+        /// Returns only when Pending equals amount exactly; passing 0 waits until every queued item is
+        /// done. If the count skips past amount this never returns.
         /// </summary>
-        public static void WaitForAll(int amm)
+        public static void WaitForAll(int amount)
         {
             Log.Write("Wait for all");
             while (true)
             {
                 lock (PendingLock)
                 {
-                    if (Pending == amm)
+                    if (Pending == amount)
                     {
                         Log.Write("END Wait for all");
                         break;

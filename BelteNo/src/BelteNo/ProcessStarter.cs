@@ -130,11 +130,11 @@ namespace BelteNo
         {
             int pid;
             int st = Environment.TickCount;
-            bool flag;
+            bool running;
 
             do
             {
-                flag = isExeRunning(apps, out pid);
+                running = isExeRunning(apps, out pid);
 
                 if (Environment.TickCount - st > 10000)
                 {
@@ -147,7 +147,7 @@ namespace BelteNo
                         FMessageBox.Show("Null process");
                     do
                     {
-                        flag = isExeRunning(apps, out pid);
+                        running = isExeRunning(apps, out pid);
 
                         if (Environment.TickCount - st > 120000)
                         {
@@ -155,12 +155,12 @@ namespace BelteNo
                             return;
                         }
                         Thread.Sleep(300);
-                    } while (flag);
+                    } while (running);
                     return;
                 }
 
                 Thread.Sleep(300);
-            } while (flag);
+            } while (running);
         }
     }
 }

@@ -153,11 +153,11 @@ namespace BelteNo
                     // type are left alone.
                     if ((int) retVal.Value.DeviceType == (int) _type)
                     {
-                        int retVal1 = Win32.ChangeRadioState(pNext,
+                        int result = Win32.ChangeRadioState(pNext,
                                                              enable ? (int) Status.Enabled : (int) Status.Disabled,
                                                              SAVEACTION.PERMANENT);
                         // Zero from the native call means success and leaves the result empty.
-                        if (retVal1 == 0)
+                        if (result == 0)
                         {
                             break;
                         }

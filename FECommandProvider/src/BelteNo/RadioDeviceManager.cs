@@ -67,7 +67,7 @@ namespace BelteNo
             }
         }
 
-        public void _WiffiToggle(string deviceName, CEDEVICE_POWER_STATE state)
+        public void WiFiToggle(string deviceName, CEDEVICE_POWER_STATE state)
         {
             Win32.SetDevicePower(WiFiPowerClass + deviceName, POWER_NAME, state);
         }

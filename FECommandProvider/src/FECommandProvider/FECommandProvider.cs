@@ -739,7 +739,7 @@ namespace FECommandProvider
                   {
                       if (cmds[0][0] == 'W' && rd.Status != Status.Enabled)
                       {
-                          radioMan._WiffiToggle(rd.DeviceName, (BelteNo.Win32API.CEDEVICE_POWER_STATE)(BelteNo.Win32API.DevicesPowerState.D0));
+                          radioMan.WiFiToggle(rd.DeviceName, (BelteNo.Win32API.CEDEVICE_POWER_STATE)(BelteNo.Win32API.DevicesPowerState.D0));
 
                       }
 
@@ -753,7 +753,7 @@ namespace FECommandProvider
                           rd.ChangeState(false);
                       if (cmds[0][0] == 'W' && rd.Status != Status.Disabled)
                       {
-                          radioMan._WiffiToggle(rd.DeviceName, (BelteNo.Win32API.CEDEVICE_POWER_STATE)(BelteNo.Win32API.DevicesPowerState.D4));
+                          radioMan.WiFiToggle(rd.DeviceName, (BelteNo.Win32API.CEDEVICE_POWER_STATE)(BelteNo.Win32API.DevicesPowerState.D4));
 
                       }
 

@@ -32,10 +32,10 @@ namespace FECommandProvider
         private object SyncRoot = new object();
         private PoomFolderMonitor _folderMonitor;
         private ListChangedEventHandler TaskHandler ;
-        private ListChangedEventHandler AppointmetHandler;
+        private ListChangedEventHandler AppointmentHandler;
         private ListChangedEventHandler ContactHandler;
         private System.Threading.Timer tmr;
-        private OutlookFolderChangedEventHandler l;
+        private OutlookFolderChangedEventHandler folderChanged;
         public event OutlookFolderChangedEventHandler FolderChanged
         {
             // The synchronized accessors lock the instance, so concurrent subscribe and
@@ -43,12 +43,12 @@ namespace FECommandProvider
             [MethodImpl(MethodImplOptions.Synchronized)]
             add
             {
-                l += value;
+                folderChanged += value;
             }
             [MethodImpl(MethodImplOptions.Synchronized)]
             remove
             {
-                l -= value;
+                folderChanged -= value;
             }
         }
 
@@ -57,7 +57,7 @@ namespace FECommandProvider
             _session = SharedOutlookSession.Reference();
             _folderMonitor = new PoomFolderMonitor(_session);
             TaskHandler = new ListChangedEventHandler(TaskItems_ListChanged);
-            AppointmetHandler = new ListChangedEventHandler(AppointmentsItems_ListChanged);
+            AppointmentHandler = new ListChangedEventHandler(AppointmentsItems_ListChanged);
             ContactHandler = new ListChangedEventHandler(ContactItems_ListChanged);
             // The due time and period are both -1, so this timer does not fire until it is
             // changed.
@@ -86,8 +86,8 @@ namespace FECommandProvider
                         case OutlookFolder.Appointments:
                             // The same handler is attached to the local list event and to the
                             // monitor, so it receives both local and remote changes.
-                            _session.Appointments.Items.ListChanged += AppointmetHandler;
-                            _folderMonitor.AppointmentListChanged += AppointmetHandler;
+                            _session.Appointments.Items.ListChanged += AppointmentHandler;
+                            _folderMonitor.AppointmentListChanged += AppointmentHandler;
                             break;
                         case OutlookFolder.Tasks:
                             _session.Tasks.Items.ListChanged += TaskHandler;
@@ -115,8 +115,8 @@ namespace FECommandProvider
                     switch (t)
                     {
                         case OutlookFolder.Appointments:
-                            _session.Appointments.Items.ListChanged -= AppointmetHandler;
-                            _folderMonitor.AppointmentListChanged -= AppointmetHandler;
+                            _session.Appointments.Items.ListChanged -= AppointmentHandler;
+                            _folderMonitor.AppointmentListChanged -= AppointmentHandler;
                             break;
                         case OutlookFolder.Tasks:
                             _session.Tasks.Items.ListChanged -= TaskHandler;
@@ -134,7 +134,7 @@ namespace FECommandProvider
         private void TaskItems_ListChanged(object sender, ListChangedEventArgs e)
         {
             // Copied first, so a last unsubscribe on another thread can't null it after the check.
-            OutlookFolderChangedEventHandler handler = l;
+            OutlookFolderChangedEventHandler handler = folderChanged;
             if (handler != null)
             {
                 OutlookFolderChangedEventArgs oa = new OutlookFolderChangedEventArgs(OutlookFolder.Tasks, e);
@@ -144,7 +144,7 @@ namespace FECommandProvider
         }
         private void AppointmentsItems_ListChanged(object sender, ListChangedEventArgs e)
         {
-            OutlookFolderChangedEventHandler handler = l;
+            OutlookFolderChangedEventHandler handler = folderChanged;
             if (handler != null)
             {
                 OutlookFolderChangedEventArgs oa = new OutlookFolderChangedEventArgs(OutlookFolder.Appointments, e);
@@ -154,7 +154,7 @@ namespace FECommandProvider
         }
         private void ContactItems_ListChanged(object sender, ListChangedEventArgs e)
         {
-            OutlookFolderChangedEventHandler handler = l;
+            OutlookFolderChangedEventHandler handler = folderChanged;
             if (handler != null)
             {
                 OutlookFolderChangedEventArgs oa = new OutlookFolderChangedEventArgs(OutlookFolder.Contacts, e);
@@ -163,7 +163,7 @@ namespace FECommandProvider
         }
         private void UpdateAppointments(object o)
         {
-            OutlookFolderChangedEventHandler handler = l;
+            OutlookFolderChangedEventHandler handler = folderChanged;
             if (handler != null)
             {
                 // Null list args mark a timed refresh rather than a change to a specific item.
@@ -266,7 +266,7 @@ namespace FECommandProvider
         {
             if (_session != null)
             {
-                _session.Appointments.Items.ListChanged -= AppointmetHandler;
+                _session.Appointments.Items.ListChanged -= AppointmentHandler;
                 _session.Tasks.Items.ListChanged -= TaskHandler;
                 _session.Contacts.Items.ListChanged -= ContactHandler;
                 SharedOutlookSession.Release();

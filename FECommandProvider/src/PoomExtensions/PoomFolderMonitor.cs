@@ -113,7 +113,7 @@ namespace PoomExtensions
 
 			// WParam carries the item id and LParam carries the folder. The raw id is passed on in
 			// the event args even when no item could be built.
-			int lParam = (int)m.WParam;
+			int itemOid = (int)m.WParam;
 
 			// Message.WParam is the item id; m.LParam is the folder
 			if (changeType != ListChangedType.ItemDeleted)
@@ -122,7 +122,7 @@ namespace PoomExtensions
 				// attached.
 				try
 				{
-					itemId = new ItemId(lParam);
+					itemId = new ItemId(itemOid);
 				}
 				catch
 				{
@@ -161,7 +161,7 @@ namespace PoomExtensions
 				itemIndex = (itemChanged != null) ? items.IndexOf(itemChanged) : -1;
 			}
 			ListChangedEventArgs args = new PoomFolderMonitorListChangedEventArgs(
-				changeType, itemIndex, itemChanged, lParam
+				changeType, itemIndex, itemChanged, itemOid
 				);
 			if (callbackEvent != null)
 			{

@@ -150,18 +150,18 @@ namespace BelteNo
         public static void PrepareAction(bool open,DoActionEventHandler DoAction)
         {
             bool hide = false;
-            RegistryKey l;
-            l = Registry.LocalMachine.OpenSubKey("Software\\Microsoft\\Today\\Items\\FEWidgets", true);
-            if (l != null)
+            RegistryKey todayItem;
+            todayItem = Registry.LocalMachine.OpenSubKey("Software\\Microsoft\\Today\\Items\\FEWidgets", true);
+            if (todayItem != null)
             {
                 // The DLL value is blanked only when the item is enabled. The desktop message is
                 // sent only in that case too.
-                hide = (int)l.GetValue("Enabled", 0) != 0;
+                hide = (int)todayItem.GetValue("Enabled", 0) != 0;
                 if (hide)
                 {
-                    l.SetValue("DLL", "");
+                    todayItem.SetValue("DLL", "");
                 }
-                l.Close();
+                todayItem.Close();
             }
             //if the today item is loaded, refresh it.
             if (hide)
@@ -197,13 +197,13 @@ namespace BelteNo
             // The action's bool result is ignored here.
             if (!timedOut)
                 DoAction();
-            l = Registry.LocalMachine.OpenSubKey("Software\\Microsoft\\Today\\Items\\FEWidgets", true);
-            if (l != null)
+            todayItem = Registry.LocalMachine.OpenSubKey("Software\\Microsoft\\Today\\Items\\FEWidgets", true);
+            if (todayItem != null)
             {
                 // The DLL value is set whenever the key exists, even when it was not blanked
                 // above.
-                l.SetValue("DLL", "FEWidgetsTodayItem.dll");
-                l.Close();
+                todayItem.SetValue("DLL", "FEWidgetsTodayItem.dll");
+                todayItem.Close();
             }
             //if the today item is loaded, refresh it again.
             if (hide)

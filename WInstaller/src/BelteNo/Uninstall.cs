@@ -72,18 +72,18 @@ namespace BelteNo
         private bool BeginUninstall()
         {
             string app = ConfigProvider.AppPath;
-            Dictionary<string, WInfo> wid = WidgetInstaller.GetWidgets();
-            if (wid == null)
+            Dictionary<string, WInfo> widgets = WidgetInstaller.GetWidgets();
+            if (widgets == null)
             {
                 FMessageBox.Show(WidgetInstaller.LastError);
                 return false;
             }
-            if (!wid.ContainsKey(UniqueID))
+            if (!widgets.ContainsKey(UniqueID))
             {
                 FMessageBox.Show(UniqueID + " is not installed.");
                 return false;
             }
-            if (wid[UniqueID].Configurator != "")
+            if (widgets[UniqueID].Configurator != "")
             {
                 // The child strips the first and last characters of the ID, so the quotes must
                 // reach it.

@@ -111,7 +111,7 @@ namespace BelteNo
         #endregion
         private delegate void HideLoadingDelegate();
         private delegate void ProgressDelegate();
-        private delegate void ProgressReserDelegate(string t);
+        private delegate void ProgressResetDelegate(string t);
 
         public WidgetImport()
         {
@@ -146,13 +146,13 @@ namespace BelteNo
             // BeginImport runs only after the running check has ended, so the unloading notice is
             // no longer true.
             Invoke(new HideLoadingDelegate(this.HideLoading));
-            Dictionary<string, PInfo> pro = WidgetInstaller.GetProviders();
+            Dictionary<string, PInfo> providers = WidgetInstaller.GetProviders();
             // If the provider or widget lists can't be loaded, nothing is imported and the
             // archives stay in the install folder.
-            if (pro == null)
+            if (providers == null)
                 return false;
-            Dictionary<string, WInfo> wid = WidgetInstaller.GetWidgets();
-            if (wid == null)
+            Dictionary<string, WInfo> widgets = WidgetInstaller.GetWidgets();
+            if (widgets == null)
                 return false;
             if (!Directory.Exists(AppPath + "\\install"))
             {
@@ -163,14 +163,14 @@ namespace BelteNo
                 Directory.CreateDirectory(AppPath + "\\installed");
             }
             // Only archives directly in the install folder are picked up, not those in subfolders.
-            string[] f = Directory.GetFiles(AppPath + "\\install", "*.zip");
-            if (f != null && f.Length > 0)
+            string[] files = Directory.GetFiles(AppPath + "\\install", "*.zip");
+            if (files != null && files.Length > 0)
             {
-                int m = 0;
-                foreach (string fname in f)
+                int cfile = 0;
+                foreach (string file in files)
                 {
                     ZipFile z = null;
-                    m++;
+                    cfile++;
                     // The temp folder is wiped and recreated for each archive, so files left by a
                     // previous archive can't be taken for this one's definition file.
                     ContentsPath = AppPath + "\\install\\temp";
@@ -181,7 +181,7 @@ namespace BelteNo
                     Directory.CreateDirectory(AppPath + "\\install\\temp");
                     try
                     {
-                        z = ZipFile.Read(fname);
+                        z = ZipFile.Read(file);
                         z.ExtractAll(ContentsPath, ExtractExistingFileAction.OverwriteSilently);
                         // widget_def.xml is checked first, so an archive holding both definition
                         // files installs as a widget.
@@ -189,30 +189,30 @@ namespace BelteNo
                         {
                             // The label reads total/current. For example, the second of three
                             // archives shows "3/2".
-                            Invoke(new ProgressReserDelegate(this.ProgressReset), new object[] { f.Length.ToString() + "/" + m.ToString() });
-                            // The same pro and wid dictionaries are passed for every archive in
-                            // the loop.
-                            if (!WidgetInstaller.InstallWidget(ContentsPath + "\\widget_def.xml", pro, wid, this.ProcessHandler))
+                            Invoke(new ProgressResetDelegate(this.ProgressReset), new object[] { files.Length.ToString() + "/" + cfile.ToString() });
+                            // The same providers and widgets dictionaries are passed for every
+                            // archive in the loop.
+                            if (!WidgetInstaller.InstallWidget(ContentsPath + "\\widget_def.xml", providers, widgets, this.ProcessHandler))
                             {
                                 FMessageBox.Show(WidgetInstaller.LastError);
                             }
                         }
                         else if (File.Exists(ContentsPath + "\\provider_def.xml"))
                         {
-                            Invoke(new ProgressReserDelegate(this.ProgressReset), new object[] { f.Length.ToString() + "/" + m.ToString() });
-                            if (!WidgetInstaller.InstallProvider(ContentsPath + "\\provider_def.xml", pro, this.ProcessHandler))
+                            Invoke(new ProgressResetDelegate(this.ProgressReset), new object[] { files.Length.ToString() + "/" + cfile.ToString() });
+                            if (!WidgetInstaller.InstallProvider(ContentsPath + "\\provider_def.xml", providers, this.ProcessHandler))
                             {
                                 FMessageBox.Show(WidgetInstaller.LastError);
                             }
                         }
                         else
                         {
-                            FMessageBox.Show("Error: Could not find widget_def.xml on " + fname);
+                            FMessageBox.Show("Error: Could not find widget_def.xml on " + file);
                         }
                     }
                     catch
                     {
-                        FMessageBox.Show("Error reading " + fname);
+                        FMessageBox.Show("Error reading " + file);
                     }
                     finally
                     {
@@ -223,7 +223,7 @@ namespace BelteNo
                         z = null;
                         // The archive is deleted even when it failed, so it is not tried again on
                         // a later run.
-                        File.Delete(fname);
+                        File.Delete(file);
                     }
                     Directory.Delete(AppPath + "\\install\\temp", true);
                 }
