@@ -72,7 +72,7 @@ public class PowerNotifications
             while (true)
             {
                 // uint.MaxValue waits forever, and 0 means the queue was signalled.
-                if ((int)Win32.WaitForSingleObject(hQueue, uint.MaxValue) == 0)
+                if (Win32.WaitForSingleObject(hQueue, uint.MaxValue) == 0)
                 {
                     BelteNo.Win32API.POWER_BROADCAST pb =
                         new POWER_BROADCAST(1024);

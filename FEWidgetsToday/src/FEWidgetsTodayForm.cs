@@ -125,8 +125,7 @@ namespace FEWidgetsToday
             rk.Close();
             if (o == null || (int)o == 0)
             {
-                int ButtonMargin = BelteNo.WindowWatcher.SystemMenuHeight;
-                ((FEWidgetsControl)sender).ButtonMargin = ButtonMargin + 5;
+                ((FEWidgetsControl)sender).ButtonMargin = BelteNo.WindowWatcher.SystemMenuHeight + 5;
             }
 
             // Any value other than "true", in any letter case, turns off the window watcher, so

@@ -25,8 +25,7 @@ namespace FEWidgetsToday
                 // A missing widgets folder means first run. WInstaller.exe runs in its own
                 // AppDomain, which is unloaded afterwards, before anything reads config.
                 AppDomain ad = AppDomain.CreateDomain("ConfigDomain", null);
-                string path2 = Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetModules()[0].FullyQualifiedName) + "\\WInstaller.exe";
-                ad.ExecuteAssembly(path2, null, new string[] { "-initial_install" });
+                ad.ExecuteAssembly(path + "\\WInstaller.exe", null, new string[] { "-initial_install" });
                 AppDomain.Unload(ad);
             }
             if (File.Exists(path + "\\widgetsSmall.zip"))

@@ -408,17 +408,17 @@ namespace BelteNo
                         if (48 <= (byte)value[i] && (byte)value[i] <= 57)
                         {
                             b1 = (byte)value[i];
-                            b1 = (byte)(b1 - (byte)48);
+                            b1 = (byte)(b1 - 48);
                         }
                         else if (97 <= (byte)value[i] && (byte)value[i] <= 102)
                         {
                             b1 = (byte)value[i];
-                            b1 = (byte)(b1 - (byte)87);
+                            b1 = (byte)(b1 - 87);
                         }
                         else
                         {
                             b1 = (byte)value[i];
-                            b1 = (byte)(b1 - (byte)55);
+                            b1 = (byte)(b1 - 55);
                         }
                         b1 = (byte)(b1 << 4);
                         i++;
@@ -426,17 +426,17 @@ namespace BelteNo
                         if (48 <= (byte)value[i] && (byte)value[i] <= 57)
                         {
                             b2 = (byte)value[i];
-                            b2 = (byte)(b2 - (byte)48);
+                            b2 = (byte)(b2 - 48);
                         }
                         else if (97 <= (byte)value[i] && (byte)value[i] <= 102)
                         {
                             b2 = (byte)value[i];
-                            b2 = (byte)(b2 - (byte)87);
+                            b2 = (byte)(b2 - 87);
                         }
                         else
                         {
                             b2 = (byte)value[i];
-                            b2 = (byte)(b2 - (byte)55);
+                            b2 = (byte)(b2 - 55);
                         }
                         data[c] = (byte)(b1 + b2);
                         i++;

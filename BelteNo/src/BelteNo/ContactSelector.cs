@@ -1,7 +1,6 @@
 using System;
 using System.ComponentModel;
 using System.Windows.Forms;
-using System.Reflection;
 using Microsoft.WindowsMobile.PocketOutlook;
 using BelteNo.Config;
 
@@ -31,7 +30,6 @@ namespace BelteNo {
 
             OutlookSession pocketSession = SharedOutlookSession.Reference();
 
-            Assembly A = Assembly.GetExecutingAssembly();
             // Both images are shared by every row rather than loaded once per contact.
             back = new System.Drawing.Bitmap(System.IO.File.OpenRead(ConfigProvider.AppPath + "\\images\\app\\ContactsBack.jpg"));
             backSel = new System.Drawing.Bitmap(System.IO.File.OpenRead(ConfigProvider.AppPath + "\\images\\app\\ContactsBackSel.jpg"));

@@ -1203,8 +1203,7 @@ namespace BelteNo
 
                     }
                 }
-                string s = sbuilder.ToString();
-                FlashControl.CallFunction("LoadWidgets", s);
+                FlashControl.CallFunction("LoadWidgets", sbuilder.ToString());
             }
             catch (Exception e2)
             {

@@ -310,7 +310,7 @@ namespace BelteNo
                 FlashPlayer = FlashInstanceCreator.CreatePlayer(MainConfigProvider.GetConfig("UseFlash7").ToLower() == "true", this, true);
             else
                 FlashPlayer = FlashInstanceCreator.CreatePlayer(MainConfigProvider.GetConfig("UseFlash7").ToLower() == "true", this, false);
-            FL = (Control)FlashPlayer.GetControl();
+            FL = FlashPlayer.GetControl();
 
             this.SuspendLayout();
 

@@ -66,7 +66,7 @@ namespace BelteNo
             }
             // Parameters are passed only when the file name contains ".exe", case-sensitive.
             bool isExe = (filename.IndexOf(".exe") != -1);
-            info.cbSize = (uint)60;
+            info.cbSize = 60;
             info.fMask = 0;
             info.hwnd = IntPtr.Zero;
             info.nShow = 0;

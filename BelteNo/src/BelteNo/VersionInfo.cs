@@ -44,9 +44,9 @@ namespace BelteNo
 				}
 				// Freed before parsing because buf is already a managed copy.
 				Marshal.FreeHGlobal(pVerBuf);
-				v.Major = Convert.ToInt32(BitConverter.ToUInt16(buf, 10));
-				v.Minor = Convert.ToInt32(BitConverter.ToUInt16(buf, 8));
-				v.Build = Convert.ToInt32(BitConverter.ToUInt16(buf, 14));
+				v.Major = BitConverter.ToUInt16(buf, 10);
+				v.Minor = BitConverter.ToUInt16(buf, 8);
+				v.Build = BitConverter.ToUInt16(buf, 14);
 				return true;
 			}
 			return false;

@@ -151,7 +151,7 @@ namespace BelteNo
                 {
                     // Only the first device of this type is changed; later devices of the same
                     // type are left alone.
-                    if ((int) retVal.Value.DeviceType == (int) _type)
+                    if (retVal.Value.DeviceType == (int) _type)
                     {
                         int result = Win32.ChangeRadioState(pNext,
                                                              enable ? (int) Status.Enabled : (int) Status.Disabled,

@@ -140,7 +140,7 @@ namespace FECommandProvider
     /// </summary>
     public void DoCommand(string cmd, string arguments)
     {
-      string[] cmds = null; ;
+      string[] cmds = null;
 
       switch (cmd) 
       {
@@ -438,7 +438,7 @@ namespace FECommandProvider
               cmds = arguments.Split(new char[] { ',' });
 
               // sizes
-              orig = null; ;
+              orig = null;
               bool isBig = cmds[4] == "true";
               int normalImageSize = 0;
               width = (isBig ? 32 : 16);

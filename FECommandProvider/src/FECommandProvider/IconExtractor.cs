@@ -45,8 +45,7 @@ namespace FECommandProvider
                 {
                     // The icon is cloned because both native handles are destroyed in the finally
                     // block.
-                    Icon retIcon = (Icon)Icon.FromHandle(phiconLarge[0]).Clone();
-                    return retIcon;
+                    return (Icon)Icon.FromHandle(phiconLarge[0]).Clone();
                 }
                 else
                 {

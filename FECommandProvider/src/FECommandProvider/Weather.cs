@@ -172,8 +172,7 @@ namespace FECommandProvider
                 webResponse = null;
             }
             // Yields "" when no location element was read.
-            string str = w.ToString();
-            return str;
+            return w.ToString();
         }
 
         #endregion
