@@ -604,7 +604,7 @@ namespace BelteNo
                             // timer is stopped because both layouts are saved right below.
                             if (set == CurrentLayout.set)
                                 break;
-                            saveTimer.Change(-1, Timeout.Infinite);
+                            saveTimer.Change(Timeout.Infinite, Timeout.Infinite);
                         }
 
 						// Custom commands still running could change the current layout, so they

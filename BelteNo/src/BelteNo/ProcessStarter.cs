@@ -94,10 +94,10 @@ namespace BelteNo
         {
             ProcessEntry32 pe32 = new ProcessEntry32();
             pe32.dwSize = (uint)Marshal.SizeOf(pe32);
-            // The flags 0x40000002 ask for a process snapshot; -1 means the snapshot failed.
+            // The flags 0x40000002 ask for a process snapshot.
             int procSnap = Win32.CreateToolhelp32Snapshot(0x40000002, 0);
 
-            if (procSnap != -1)
+            if (procSnap != Win32.INVALID_HANDLE_VALUE)
             {
                 bool procAvailable;
                 procAvailable = Win32.Process32First(procSnap, ref pe32);

@@ -862,7 +862,7 @@ namespace FECommandProvider
       radioMan = new RadioDeviceManager();
 
       // sound profile registry notifications
-      rState = new BelteNo.RegistryMonitor(unchecked((int)0x80000001), @"ControlPanel\Notifications\ShellOverrides", "Mode");
+      rState = new BelteNo.RegistryMonitor(BelteNo.RegistryRoot.HKEY_CURRENT_USER, @"ControlPanel\Notifications\ShellOverrides", "Mode");
       rState.Changed += new BelteNo.RegistryChangedEvent(rState_Changed);
 
       Outlook = new OutlookNotifier();

@@ -59,9 +59,9 @@ namespace FECommandProvider
             TaskHandler = new ListChangedEventHandler(TaskItems_ListChanged);
             AppointmentHandler = new ListChangedEventHandler(AppointmentsItems_ListChanged);
             ContactHandler = new ListChangedEventHandler(ContactItems_ListChanged);
-            // The due time and period are both -1, so this timer does not fire until it is
+            // The due time and period are both infinite, so this timer does not fire until it is
             // changed.
-            tmr = new System.Threading.Timer(new TimerCallback(UpdateAppointments), null, -1, -1);
+            tmr = new System.Threading.Timer(new TimerCallback(UpdateAppointments), null, Timeout.Infinite, Timeout.Infinite);
 
         }
         public OutlookSession Session
