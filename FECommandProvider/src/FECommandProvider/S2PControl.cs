@@ -8,7 +8,7 @@ using Microsoft.Win32;
 namespace FECommandProvider
 {
     /// <summary>
-    /// S2PÇ…ëŒÇ∑ÇÈí èÌÉRÉ}ÉìÉhëó M/éÊìæÉNÉâÉX
+    /// S2Pに対する通常コマンド送信/取得クラス
     /// </summary>
     public class S2PControl
     {
@@ -18,7 +18,7 @@ namespace FECommandProvider
         static string S2PPath = null;
 
         /// <summary>
-        /// çƒê∂Ç∑ÇÈ
+        /// 再生する
         /// </summary>
         public static void Play()
         {
@@ -33,7 +33,7 @@ namespace FECommandProvider
         }
 
         /// <summary>
-        /// ÉÅÉfÉBÉAÇí‚é~Ç∑ÇÈ
+        /// メディアを停止する
         /// </summary>
         public static void Pause()
         {
@@ -47,7 +47,7 @@ namespace FECommandProvider
         }
 
         /// <summary>
-        /// éüÇÃÉgÉâÉbÉNÇçƒê∂Ç∑ÇÈ
+        /// 次のトラックを再生する
         /// </summary>
         public static void Next()
         {
@@ -59,7 +59,7 @@ namespace FECommandProvider
         }
 
         /// <summary>
-        /// ëOÇÃÉgÉâÉbÉNÇçƒê∂Ç∑ÇÈ
+        /// 前のトラックを再生する
         /// </summary>
         public static void Prev()
         {
@@ -70,7 +70,7 @@ namespace FECommandProvider
         }
 
         /// <summary>
-        /// S2Pé¿çsÉtÉ@ÉCÉãÇäJÇ≠
+        /// S2P実行ファイルを開く
         /// </summary>
         public static void Open()
         {
@@ -121,7 +121,7 @@ namespace FECommandProvider
         }
 
         /// <summary>
-        /// S2Pë§Ç÷ÉÅÉbÉZÅ[ÉWÇëóÇÈ
+        /// S2P側へメッセージを送る
         /// </summary>
         static bool SendMsg(int num)
         {
@@ -144,7 +144,7 @@ namespace FECommandProvider
         }
 
         /// <summary>
-        /// çƒê∂íÜÇ©
+        /// 再生中か
         /// </summary>
         public static bool IsPlaying()
         {
@@ -161,7 +161,7 @@ namespace FECommandProvider
         }
 
         /// <summary>
-        /// ç°çƒê∂íÜÇÃÉ^ÉCÉgÉã
+        /// 今再生中のタイトル
         /// </summary>
         public static string CurrentTitle()
         {
@@ -177,7 +177,7 @@ namespace FECommandProvider
         }
 
         /// <summary>
-        /// ç°çƒê∂íÜÇÃÉAÉãÉoÉÄ
+        /// 今再生中のアルバム
         /// </summary>
         public static string CurrentAlbum()
         {
