@@ -58,8 +58,8 @@ namespace BelteNo
         }
 
         /// <summary>
-        /// Returns only when Pending equals amount exactly; passing 0 waits until every queued item is
-        /// done. If the count skips past amount this never returns.
+        /// Returns only when Pending equals amount exactly; passing 0 waits until every queued item
+        /// is done. If the count skips past amount this never returns.
         /// </summary>
         public static void WaitForAll(int amount)
         {
